@@ -1,0 +1,6 @@
+namespace FennoFen.Api.Models;
+
+/// <summary>
+/// Records compare by value, so equal Code and Message mean equal errors.
+/// </summary>
+public sealed record ApiError(string Code, string Message);
