@@ -25,7 +25,7 @@ public sealed record PbiAnalysisSession(
     /// </summary>
     public string Readiness => OpenQuestionCount == 0
         ? "Ready to generate"
-        : Questions.Any(question => question.Severity == PbiGapSeverity.Blocker && question.Status != PbiGapQuestionStatus.Answered)
+        : Questions.Any(question => question.Severity == PbiGapSeverity.Blocking && question.Status != PbiGapQuestionStatus.Answered)
             ? "Needs answers"
             : "Ready with open questions";
 }

@@ -14,48 +14,48 @@ public sealed class AiEvaluationSetService
     public AiEvaluationSet GetSeedSet()
     {
         return new AiEvaluationSet(
-            EvaluationSetId: "fennofen-core-evals",
+            Name: "fennofen-core-evals",
             Version: "1.0.0",
             Cases:
             [
                 new AiEvaluationCase(
-                    CaseId: "req-quality-inactive-eligibility",
-                    TaskType: "requirement-analysis",
+                    Id: "req-quality-inactive-eligibility",
+                    Workflow: "requirement-analysis",
                     ProjectId: "claims-modernization",
                     Prompt: "Analyze inactive member eligibility review.",
                     ExpectedSignals: ["inactive member", "terminated coverage", "audit"],
-                    SourceArtifacts:
+                    RequiredSources:
                     [
                         new SourceArtifact("WorkItem", "9912", "Allow inactive member eligibility review")
                     ]),
                 new AiEvaluationCase(
-                    CaseId: "rbt-prior-auth-warning",
-                    TaskType: "risk-based-testing",
+                    Id: "rbt-prior-auth-warning",
+                    Workflow: "risk-based-testing",
                     ProjectId: "claims-modernization",
                     Prompt: "Recommend RBT focus for prior authorization warning.",
                     ExpectedSignals: ["override", "rules engine", "warning"],
-                    SourceArtifacts:
+                    RequiredSources:
                     [
                         new SourceArtifact("WorkItem", "10021", "Display prior authorization warning")
                     ]),
                 new AiEvaluationCase(
-                    CaseId: "ask-sick-leave-status-code-aware",
-                    TaskType: "ask-fennofen-code-aware",
+                    Id: "ask-sick-leave-status-code-aware",
+                    Workflow: "ask-fennofen-code-aware",
                     ProjectId: "sickleavereporting",
                     Prompt: "What status transitions does sick leave go through? Use artifacts plus code.",
                     ExpectedSignals: ["status", "sick leave", "controller", "code"],
-                    SourceArtifacts:
+                    RequiredSources:
                     [
                         new SourceArtifact("WorkItem", "status-transition", "Sick leave status transition requirement"),
                         new SourceArtifact("Code", "src/SickLeaveController.cs", "Sick leave implementation")
                     ]),
                 new AiEvaluationCase(
-                    CaseId: "rbt-sick-leave-code-aware",
-                    TaskType: "risk-based-testing-code-aware",
+                    Id: "rbt-sick-leave-code-aware",
+                    Workflow: "risk-based-testing-code-aware",
                     ProjectId: "sickleavereporting",
                     Prompt: "Recommend RBT focus using requirements, tests, and implementation code facts.",
                     ExpectedSignals: ["test", "implementation", "sick leave", "risk"],
-                    SourceArtifacts:
+                    RequiredSources:
                     [
                         new SourceArtifact("TestCase", "sick-leave-status-tests", "Sick leave status tests"),
                         new SourceArtifact("Code", "src/SickLeaveService.cs", "Sick leave service implementation")

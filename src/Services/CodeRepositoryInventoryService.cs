@@ -67,7 +67,7 @@ public sealed class CodeRepositoryInventoryService
             DefaultBranch: inventory.DefaultBranch,
             CurrentCommit: inventory.CurrentCommit,
             FileCount: files.Length,
-            Files: files.Take(20).ToArray());
+            SampleFiles: files.Take(20).ToArray());
     }
 
     public IReadOnlyList<CodeRepositoryRegistration> GetRepositories(string projectId)

@@ -31,7 +31,8 @@ public sealed class EntraUserContext(IConfiguration configuration)
         // Environment variables take precedence over configuration values.
         var clientId = Environment.GetEnvironmentVariable("Entra__ClientId") ?? configuration["Entra:ClientId"];
         var tenantId = Environment.GetEnvironmentVariable("Entra__TenantId") ?? configuration["Entra:TenantId"];
-        var document = TryValidateJwt(token, clientId, tenantId);
+        var instance = configuration["Entra:Instance"] ?? "https://login.microsoftonline.com";
+        var document = TryValidateJwt(token, clientId, tenantId, instance);
         if (document is null)
         {
             return new AuthUser("anonymous", "Guest", null, null, false);
@@ -53,7 +54,7 @@ public sealed class EntraUserContext(IConfiguration configuration)
         return new AuthUser(id, displayName, preferred, tenant, true);
     }
 
-    private static JsonDocument? TryValidateJwt(string token, string? clientId, string? tenantId)
+    private static JsonDocument? TryValidateJwt(string token, string? clientId, string? tenantId, string instance)
     {
         // Without a configured client id no token can be accepted, so every request is treated as
         // a guest.
@@ -98,7 +99,7 @@ public sealed class EntraUserContext(IConfiguration configuration)
             return null;
         }
 
-        var key = GetSigningKeys(tenantId).FirstOrDefault(candidate => keyId.Equals(candidate.KeyId, StringComparison.Ordinal));
+        var key = GetSigningKeys(tenantId, instance).FirstOrDefault(candidate => keyId.Equals(candidate.KeyId, StringComparison.Ordinal));
         if (key is null || !VerifySignature(parts, key))
         {
             payload.Dispose();
@@ -193,7 +194,7 @@ public sealed class EntraUserContext(IConfiguration configuration)
                issuer.Equals(expectedV1, StringComparison.OrdinalIgnoreCase);
     }
 
-    private static IReadOnlyList<JsonWebKeyRecord> GetSigningKeys(string? tenantId)
+    private static IReadOnlyList<JsonWebKeyRecord> GetSigningKeys(string? tenantId, string instance)
     {
         var now = DateTimeOffset.UtcNow;
         // Quick check without the lock; it is repeated inside the lock so only one caller
@@ -216,7 +217,7 @@ public sealed class EntraUserContext(IConfiguration configuration)
             // Keys come from the configured tenant or "common", and the single shared cache
             // ignores tenantId once filled.
             var tenant = string.IsNullOrWhiteSpace(tenantId) ? "common" : tenantId;
-            var keysUrl = $"https://login.microsoftonline.com/{tenant}/discovery/v2.0/keys";
+            var keysUrl = $"{instance.TrimEnd('/')}/{tenant}/discovery/v2.0/keys";
             var json = HttpClient.GetStringAsync(keysUrl).GetAwaiter().GetResult();
             using var document = JsonDocument.Parse(json);
             var keys = document.RootElement.GetProperty("keys")

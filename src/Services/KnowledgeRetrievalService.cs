@@ -69,8 +69,8 @@ public sealed partial class KnowledgeRetrievalService
             ProjectId: projectId,
             Query: query,
             QueryTokens: Tokenize(query).Order().ToArray(),
-            RetrievedFacts: retrieved.Facts,
-            RetrievedSources: retrieved.Sources);
+            Facts: retrieved.Facts,
+            Sources: retrieved.Sources);
     }
 
     private static RetrievedKnowledgeFact ScoreFact(KnowledgeFact fact, ISet<string> queryTokens)

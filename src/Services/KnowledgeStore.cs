@@ -79,7 +79,7 @@ public sealed class KnowledgeStore
             Kind: string.IsNullOrWhiteSpace(kind) ? null : kind,
             Tag: string.IsNullOrWhiteSpace(tag) ? null : tag,
             TotalCount: facts.Length,
-            Items: facts.Take(normalizedLimit).ToArray());
+            Facts: facts.Take(normalizedLimit).ToArray());
     }
 
     public KnowledgeSummary? GetSummary(string projectId)
@@ -100,9 +100,9 @@ public sealed class KnowledgeStore
 
         return new KnowledgeSummary(
             ProjectId: projectId,
-            TotalCount: facts.Count,
-            ByKind: byKind,
-            Highlights: facts.Take(8).ToArray());
+            FactCount: facts.Count,
+            Kinds: byKind,
+            SampleFacts: facts.Take(8).ToArray());
     }
 
     private void EnsureExtractedFacts(ProjectContext project, KnowledgeExtractionService extractor)
@@ -263,9 +263,9 @@ public sealed class KnowledgeStore
                 Name: reader.GetString(1),
                 ContextSchema: reader.GetString(2),
                 ReleaseConfidence: reader.GetInt32(3),
-                ActiveDevelopment: Array.Empty<WorkItem>(),
+                WorkItems: Array.Empty<WorkItem>(),
                 Bugs: Array.Empty<Bug>(),
-                TestCases: Array.Empty<TestCase>())
+                Tests: Array.Empty<TestCase>())
             : null;
     }
 
