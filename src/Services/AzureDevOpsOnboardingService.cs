@@ -580,7 +580,7 @@ public sealed partial class AzureDevOpsOnboardingService(
             """, connection);
         command.Parameters.AddWithValue("project_id", projectId);
         var result = command.ExecuteScalar();
-        return result is DateTimeOffset watermark ? watermark : null;
+        return result is DateTime watermark ? new DateTimeOffset(watermark) : null;
     }
 
     private static void ReplaceProjectContext(

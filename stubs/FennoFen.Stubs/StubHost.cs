@@ -1,0 +1,22 @@
+// Stand-in service for the outside hosts the FennoFen API talks to, which can't be reached here:
+// Microsoft Entra sign-in keys and tokens, the Azure DevOps REST API and Azure Communication Email.
+// It listens on 127.0.0.1, keeps everything in memory and works on what it is sent.
+namespace FennoFen.Stubs;
+
+public static class StubHost
+{
+    public static WebApplication Build(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        builder.Services.AddSingleton<EntraStub>();
+        builder.Services.AddSingleton<AzureDevOpsStub>();
+        builder.Services.AddSingleton<EmailStub>();
+        var app = builder.Build();
+        app.MapEntra();
+        app.MapAzureDevOps();
+        app.MapEmail();
+        return app;
+    }
+
+    public static void Main(string[] args) => Build(args).Run();
+}
