@@ -210,6 +210,97 @@ project.MapPut("/sharing", async (string projectId, ProjectSharingUpdateRequest 
 
 project.MapGet("/security-profile", (string projectId, ProjectSecurityService security) => OkOrNotFound(security.GetProfile(projectId)));
 
+project.MapGet("/knowledge", (string projectId, KnowledgeStore knowledge) => OkOrNotFound(knowledge.GetSummary(projectId)));
+project.MapGet("/knowledge/facts", (string projectId, string? kind, string? tag, int? limit, KnowledgeStore knowledge) =>
+    knowledge.Browse(projectId, kind, tag, limit ?? 50));
+project.MapGet("/retrieval", (string projectId, string? query, int? limit, KnowledgeRetrievalService retrieval) =>
+    retrieval.Inspect(projectId, query ?? "", limit ?? 10));
+project.MapGet("/context-package", (string projectId, string? query, string? targetType, string? targetId, int? tokenBudget, ContextPackageBuilder builder) =>
+    builder.Build(projectId, targetType ?? "project", targetId ?? projectId, query ?? "", tokenBudget ?? 1800));
+project.MapGet("/embeddings", (string projectId, ContextPackageBuilder builder) => builder.GenerateEmbeddings(projectId));
+project.MapGet("/graph", (string projectId, EntityRelationshipGraphService graph) => OkOrNotFound(graph.Build(projectId)));
+
+project.MapPost("/raw-artifacts", (string projectId, RawArtifactUpsertRequest body, RawArtifactStore artifacts, CancellationToken cancellationToken) =>
+    artifacts.UpsertAsync(projectId, body, cancellationToken));
+project.MapGet("/raw-artifacts", (string projectId, RawArtifactStore artifacts, CancellationToken cancellationToken) =>
+    artifacts.GetByProjectAsync(projectId, cancellationToken));
+
+project.MapPost("/work-items/{workItemId:int}/analysis", async (string projectId, int workItemId, RequirementAnalysisService analysis, CancellationToken cancellationToken) =>
+    OkOrNotFound(await analysis.AnalyzeAsync(projectId, workItemId, cancellationToken)));
+project.MapPost("/draft-analysis", async (string projectId, DraftWorkItemAnalysisRequest body, RequirementAnalysisService analysis, CancellationToken cancellationToken) =>
+    OkOrNotFound(await analysis.AnalyzeDraftAsync(projectId, body, cancellationToken)));
+project.MapGet("/work-items/{workItemId:int}/test-scenarios", async (string projectId, int workItemId, RequirementAnalysisService analysis, CancellationToken cancellationToken) =>
+    OkOrNotFound(await analysis.GenerateTestScenariosAsync(projectId, workItemId, cancellationToken)));
+project.MapGet("/iterations/{iterationId}/rbt-plan", async (string projectId, string iterationId, RbtRecommendationService rbt, CancellationToken cancellationToken) =>
+    OkOrNotFound(await rbt.GeneratePlanAsync(projectId, iterationId, cancellationToken)));
+project.MapPost("/ask", async (string projectId, AskFennoFenRequest body, AskFennoFenService ask, CancellationToken cancellationToken) =>
+    OkOrNotFound(await ask.AskAsync(projectId, body, cancellationToken)));
+
+project.MapPost("/pbi-sessions", async (string projectId, PbiAnalysisSessionCreateRequest body, PbiAnalysisSessionService sessions, CancellationToken cancellationToken) =>
+    OkOrNotFound(await sessions.CreateAsync(projectId, body, cancellationToken)));
+project.MapGet("/pbi-sessions", (string projectId, PbiAnalysisSessionService sessions) => sessions.GetByProject(projectId));
+project.MapGet("/pbi-sessions/{sessionId:guid}", (string projectId, Guid sessionId, PbiAnalysisSessionService sessions) =>
+    OkOrNotFound(SessionOf(sessions, projectId, sessionId)));
+project.MapPost("/pbi-sessions/{sessionId:guid}/answers", (string projectId, Guid sessionId, PbiAnalysisAnswerRequest body, PbiAnalysisSessionService sessions) =>
+    OkOrNotFound(SessionOf(sessions, projectId, sessionId) is null ? null : sessions.SaveAnswers(sessionId, body)));
+project.MapPost("/pbi-sessions/{sessionId:guid}/reanalyze", async (string projectId, Guid sessionId, PbiAnalysisSessionService sessions, CancellationToken cancellationToken) =>
+    OkOrNotFound(await sessions.ReanalyzeAsync(projectId, sessionId, cancellationToken)));
+project.MapGet("/pbi-sessions/{sessionId:guid}/generated-work-item", (string projectId, Guid sessionId, PbiAnalysisSessionService sessions) =>
+    OkOrNotFound(sessions.GenerateWorkItem(projectId, sessionId)));
+
+project.MapPost("/azure-devops/comments", async (string projectId, AzureDevOpsCommentRequest body, AzureDevOpsWorkItemCommentService ado, CancellationToken cancellationToken) =>
+    OkOrNotFound(await ado.PostGapQuestionsAsync(projectId, body, cancellationToken)));
+project.MapPost("/azure-devops/work-items", async (string projectId, AzureDevOpsCreateWorkItemRequest body, AzureDevOpsWorkItemCommentService ado, CancellationToken cancellationToken) =>
+    OkOrNotFound(await ado.CreateWorkItemAsync(projectId, body, cancellationToken)));
+project.MapPost("/azure-devops/test-cases", async (string projectId, AzureDevOpsCreateTestCasesRequest body, AzureDevOpsWorkItemCommentService ado, CancellationToken cancellationToken) =>
+    OkOrNotFound(await ado.CreateTestCasesAsync(projectId, body, cancellationToken)));
+
+project.MapGet("/work-items/{workItemId:int}/panel", async (string projectId, int workItemId, ExperienceSurfaceService experience, CancellationToken cancellationToken) =>
+    OkOrNotFound(await experience.BuildWorkItemPanelAsync(projectId, workItemId, cancellationToken)));
+project.MapGet("/backlog-summary", (string projectId, ExperienceSurfaceService experience) => OkOrNotFound(experience.BuildBacklogSummary(projectId)));
+project.MapPost("/pull-request-validation", (string projectId, PullRequestValidationRequest body, ExperienceSurfaceService experience) =>
+    experience.ValidatePullRequest(projectId, body));
+project.MapPost("/feedback", async (string projectId, UserFeedbackRequest body, ExperienceSurfaceService experience, CancellationToken cancellationToken) =>
+{
+    await experience.RecordFeedbackAsync(projectId, body, cancellationToken);
+    return Results.NoContent();
+});
+
+project.MapGet("/releases/{releaseId}/readiness", (string projectId, string releaseId, ReleaseIntelligenceService releases) =>
+    OkOrNotFound(releases.BuildReadiness(projectId, releaseId)));
+project.MapGet("/releases/{releaseId}/uat-focus", (string projectId, string releaseId, ReleaseIntelligenceService releases) =>
+    OkOrNotFound(releases.BuildUatFocus(projectId, releaseId)));
+project.MapGet("/leadership-trend", (string projectId, ReleaseIntelligenceService releases) => OkOrNotFound(releases.BuildLeadershipTrend(projectId)));
+project.MapPost("/production-outcomes", async (string projectId, ProductionOutcomeRequest body, ReleaseIntelligenceService releases, CancellationToken cancellationToken) =>
+{
+    await releases.CaptureOutcomeAsync(projectId, body, cancellationToken);
+    return Results.NoContent();
+});
+
+project.MapPost("/ai-eval/suites", async (string projectId, AiEvalSuiteGenerationRequest body, AiEvalLabService lab, CancellationToken cancellationToken) =>
+    OkOrNotFound(await lab.GenerateSuiteAsync(projectId, body, cancellationToken)));
+project.MapGet("/ai-eval/suites", (string projectId, AiEvalLabService lab) => OkOrNotFound(lab.GetSuites(projectId)));
+project.MapGet("/ai-eval/suites/{suiteId:guid}", (string projectId, Guid suiteId, AiEvalLabService lab) => OkOrNotFound(lab.GetSuite(projectId, suiteId)));
+project.MapPost("/ai-eval/runs", async (string projectId, AiEvalRunRequest body, AiEvalLabService lab, CancellationToken cancellationToken) =>
+    OkOrNotFound(await lab.ExecuteRunAsync(projectId, body, cancellationToken)));
+project.MapGet("/ai-eval/runs", (string projectId, AiEvalLabService lab) => OkOrNotFound(lab.GetRuns(projectId)));
+project.MapGet("/ai-eval/runs/{runId:guid}", (string projectId, Guid runId, AiEvalLabService lab) => OkOrNotFound(lab.GetRun(projectId, runId)));
+
+project.MapGet("/ai-evaluations/code-context", (string projectId, AiEvaluationSetService evaluations, AskFennoFenService ask) =>
+    evaluations.GetSeedSet().Cases
+        .Where(seed => seed.ProjectId.Equals(projectId, StringComparison.OrdinalIgnoreCase))
+        .Select(seed =>
+        {
+            var request = new AskFennoFenRequest(seed.Prompt, ProjectContextScope: "artifacts-plus-code");
+            return CodeContextQualityEvaluator.Evaluate(
+                seed.Prompt,
+                request.NormalizedProjectContextScope,
+                ask.Retrieve(projectId, request).Facts,
+                seed.ExpectedSignals,
+                seed.RequiredSources.Select(source => source.Type).Distinct().ToArray());
+        })
+        .ToArray());
+
 app.Run();
 
 static AuthUser RequireHostedOnboarding(AuthUser user, string securityMode)
@@ -240,6 +331,9 @@ static void CompleteOnboarding(string projectId, string securityMode, AuthUser u
     security.UpsertProfile(projectId, securityMode, user);
     store.AddProjectOwner(projectId, user);
 }
+
+static PbiAnalysisSession? SessionOf(PbiAnalysisSessionService sessions, string projectId, Guid sessionId) =>
+    sessions.Get(sessionId) is { } session && session.ProjectId.Equals(projectId, StringComparison.OrdinalIgnoreCase) ? session : null;
 
 static IResult NotFound(string message) => Results.NotFound(new ApiError("not_found", message));
 

@@ -28,7 +28,7 @@ public sealed class AskFennoFenService(
         }
 
         var scope = request.NormalizedProjectContextScope;
-        var contextPackage = Retrieve(projectId, request.Question, request.TokenBudget, scope);
+        var contextPackage = Retrieve(projectId, request);
         var prompt = promptBuilder.BuildAskPrompt(project, request, contextPackage);
         var aiAnswer = aiClient.IsConfigured && !request.Mode.Equals("retrieval-only", StringComparison.OrdinalIgnoreCase)
             ? await aiClient.AnswerProjectQuestionAsync(project, request, contextPackage, cancellationToken)
@@ -41,15 +41,15 @@ public sealed class AskFennoFenService(
     /// The context an answer rests on: the artifact context package, plus the code facts when the
     /// scope is "artifacts-plus-code".
     /// </summary>
-    public ContextPackage Retrieve(string projectId, string question, int tokenBudget, string scope)
+    public ContextPackage Retrieve(string projectId, AskFennoFenRequest request)
     {
-        var contextPackage = contextPackageBuilder.Build(projectId, "project", projectId, question, tokenBudget);
-        if (scope != "artifacts-plus-code")
+        var contextPackage = contextPackageBuilder.Build(projectId, "project", projectId, request.Question, request.TokenBudget);
+        if (request.NormalizedProjectContextScope != "artifacts-plus-code")
         {
             return contextPackage;
         }
 
-        var codeFacts = codeRetrievalService.RetrieveForQuestion(projectId, question);
+        var codeFacts = codeRetrievalService.RetrieveForQuestion(projectId, request.Question);
         return contextPackage with
         {
             Facts = [.. contextPackage.Facts, .. codeFacts],

@@ -1,5 +1,6 @@
 // Stand-in service for the outside hosts the FennoFen API talks to, which can't be reached here:
-// Microsoft Entra sign-in keys and tokens, the Azure DevOps REST API and Azure Communication Email.
+// Microsoft Entra sign-in keys and tokens, the Azure DevOps REST API, Azure Communication Email and
+// the OpenAI Responses API.
 // It listens on 127.0.0.1, keeps everything in memory and works on what it is sent.
 namespace FennoFen.Stubs;
 
@@ -15,6 +16,7 @@ public static class StubHost
         app.MapEntra();
         app.MapAzureDevOps();
         app.MapEmail();
+        app.MapOpenAi();
         return app;
     }
 
