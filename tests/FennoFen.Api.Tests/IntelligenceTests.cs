@@ -118,7 +118,7 @@ public sealed class IntelligenceTests(ApiFixture fixture)
         var blank = await owner.PostAsJsonAsync($"{Project}/ask", new AskFennoFenRequest(" "));
 
         Assert.Equal(("retrieval-only", "artifacts-plus-code", "artifacts-plus-code"), (answer!.AnswerMode, answer.ProjectContextScope, answer.RetrievalScope));
-        Assert.Contains("manager", answer.Answer);
+        Assert.Contains(answer.RetrievedFacts[0].Fact.Statement, answer.Answer);
         Assert.Contains("Answer the user's project question", answer.Prompt);
         Assert.Equal(("insufficient-evidence", "InsufficientEvidence"), (empty!.AnswerMode, empty.Confidence));
         Assert.Equal(HttpStatusCode.BadRequest, blank.StatusCode);
