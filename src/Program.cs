@@ -50,6 +50,7 @@ builder.Services.AddHttpClient<AzureDevOpsOnboardingService>().AddHttpMessageHan
 builder.Services.AddHttpClient<AzureDevOpsWorkItemCommentService>().AddHttpMessageHandler<AzureDevOpsBaseUrlHandler>();
 builder.Services.AddHttpClient<CodeRepositoryInventoryService>().AddHttpMessageHandler<AzureDevOpsBaseUrlHandler>();
 builder.Services.AddHttpClient<JiraWorkItemWritebackService>();
+builder.Services.AddHttpClient<JiraOnboardingService>();
 
 var app = builder.Build();
 
@@ -111,6 +112,15 @@ api.MapPost("/onboarding/azure-devops", async (AzureDevOpsOnboardingRequest body
     return result;
 });
 
+api.MapPost("/onboarding/jira", async (JiraOnboardingRequest body, HttpRequest request, JiraOnboardingService onboarding, ProjectSecurityService security, ProjectContextStore store, GovernanceService governance, CancellationToken cancellationToken) =>
+{
+    var user = RequireHostedOnboarding(UserOf(request), body.SecurityMode);
+    var result = await onboarding.OnboardAsync(body, cancellationToken);
+    CompleteOnboarding(result.ProjectId, body.SecurityMode, user, security, store);
+    await governance.RecordAuditEventAsync(result.ProjectId, user.Id, "onboard", "project", result.ProjectId, "succeeded", new { sourceSystem = "jira" }, cancellationToken);
+    return result;
+});
+
 api.MapGet("/security-modes", (PrivateDeploymentRuntimeService runtime) =>
     runtime.IsPrivateDeployment ? ProjectSecurityService.PrivateDeploymentModes : ProjectSecurityService.Modes);
 
@@ -163,7 +173,7 @@ var project = api.MapGroup("/projects/{projectId}").AddEndpointFilter(async (con
 project.MapGet("", (string projectId, ProjectContextStore store) =>
     store.GetProject(projectId) is { } found ? Results.Ok(ProjectContextSummary.FromProject(found)) : NotFound("Project was not found."));
 
-project.MapPost("/refresh", async (string projectId, ProjectRefreshRequest body, HttpRequest request, AzureDevOpsOnboardingService onboarding, ProjectSecurityService security, ProjectContextStore store, CancellationToken cancellationToken) =>
+project.MapPost("/refresh", async (string projectId, ProjectRefreshRequest body, HttpRequest request, AzureDevOpsOnboardingService onboarding, JiraOnboardingService jiraOnboarding, ProjectSecurityService security, ProjectContextStore store, CancellationToken cancellationToken) =>
 {
     if (store.GetProjectRegistrations().FirstOrDefault(item => item.Id == projectId) is not { } registration)
     {
@@ -182,6 +192,13 @@ project.MapPost("/refresh", async (string projectId, ProjectRefreshRequest body,
                 cancellationToken);
             CompleteOnboarding(result.ProjectId, securityMode, user, security, store);
             return Results.Ok(result);
+        case "jira":
+            RequireSameProject(body.ProjectKey ?? "", registration);
+            var jiraResult = await jiraOnboarding.OnboardAsync(
+                new JiraOnboardingRequest(body.SiteUrl ?? "", body.Email ?? "", body.ApiToken ?? "", body.ProjectKey!, body.MaxIssues, true, securityMode),
+                cancellationToken);
+            CompleteOnboarding(jiraResult.ProjectId, securityMode, user, security, store);
+            return Results.Ok(jiraResult);
         default:
             throw new InvalidOperationException("SourceSystem must be 'azure-devops' or 'jira'.");
     }
@@ -254,6 +271,13 @@ project.MapPost("/azure-devops/work-items", async (string projectId, AzureDevOps
     OkOrNotFound(await ado.CreateWorkItemAsync(projectId, body, cancellationToken)));
 project.MapPost("/azure-devops/test-cases", async (string projectId, AzureDevOpsCreateTestCasesRequest body, AzureDevOpsWorkItemCommentService ado, CancellationToken cancellationToken) =>
     OkOrNotFound(await ado.CreateTestCasesAsync(projectId, body, cancellationToken)));
+
+project.MapPost("/jira/comments", async (string projectId, JiraCommentRequest body, JiraWorkItemWritebackService jira, CancellationToken cancellationToken) =>
+    OkOrNotFound(await jira.PostGapQuestionsAsync(projectId, body, cancellationToken)));
+project.MapPost("/jira/issues", async (string projectId, JiraCreateIssueRequest body, JiraWorkItemWritebackService jira, CancellationToken cancellationToken) =>
+    OkOrNotFound(await jira.CreateIssueAsync(projectId, body, cancellationToken)));
+project.MapPost("/jira/test-cases", async (string projectId, JiraCreateTestCasesRequest body, JiraWorkItemWritebackService jira, CancellationToken cancellationToken) =>
+    OkOrNotFound(await jira.CreateTestCasesAsync(projectId, body, cancellationToken)));
 
 project.MapGet("/work-items/{workItemId:int}/panel", async (string projectId, int workItemId, ExperienceSurfaceService experience, CancellationToken cancellationToken) =>
     OkOrNotFound(await experience.BuildWorkItemPanelAsync(projectId, workItemId, cancellationToken)));

@@ -293,7 +293,7 @@ public sealed partial class AzureDevOpsOnboardingService(
         return DateTimeOffset.TryParse(value.GetString(), out var parsed) ? parsed : null;
     }
 
-    private static void EnsureProjectSchema(NpgsqlConnection connection, string contextSchema)
+    internal static void EnsureProjectSchema(NpgsqlConnection connection, string contextSchema)
     {
         var schema = ProjectSchemaNames.Quote(contextSchema);
         using var command = new NpgsqlCommand($"""
@@ -583,7 +583,7 @@ public sealed partial class AzureDevOpsOnboardingService(
         return result is DateTime watermark ? new DateTimeOffset(watermark) : null;
     }
 
-    private static void ReplaceProjectContext(
+    internal static void ReplaceProjectContext(
         NpgsqlConnection connection,
         string contextSchema,
         string projectId,
@@ -817,7 +817,7 @@ public sealed partial class AzureDevOpsOnboardingService(
         command.ExecuteNonQuery();
     }
 
-    private static long CreateIngestionRun(
+    internal static long CreateIngestionRun(
         NpgsqlConnection connection,
         string projectId,
         string runType,
@@ -836,7 +836,7 @@ public sealed partial class AzureDevOpsOnboardingService(
         return (long)(command.ExecuteScalar() ?? throw new InvalidOperationException("Ingestion run was not created."));
     }
 
-    private static void CompleteIngestionRun(NpgsqlConnection connection, long ingestionRunId, string projectId, int importedArtifactCount, string message)
+    internal static void CompleteIngestionRun(NpgsqlConnection connection, long ingestionRunId, string projectId, int importedArtifactCount, string message)
     {
         using var command = new NpgsqlCommand("""
             UPDATE fennofen_core.ingestion_runs
@@ -861,7 +861,7 @@ public sealed partial class AzureDevOpsOnboardingService(
         connectionUpdate.ExecuteNonQuery();
     }
 
-    private static void FailIngestionRun(
+    internal static void FailIngestionRun(
         NpgsqlConnection connection,
         long ingestionRunId,
         string projectId,
@@ -897,7 +897,7 @@ public sealed partial class AzureDevOpsOnboardingService(
         failureCommand.ExecuteNonQuery();
     }
 
-    private static string Slug(string value)
+    internal static string Slug(string value)
     {
         var normalized = value.Trim().ToLowerInvariant();
         var slug = SlugPattern().Replace(normalized, "-").Trim('-');
@@ -1032,7 +1032,7 @@ public sealed partial class AzureDevOpsOnboardingService(
            item.Severity.Contains('2') || item.Severity.Contains("high", StringComparison.OrdinalIgnoreCase) ? "High" :
            "Medium";
 
-    private sealed record AdoWorkItem(
+    internal sealed record AdoWorkItem(
         int Id,
         string Title,
         string Type,
@@ -1051,16 +1051,16 @@ public sealed partial class AzureDevOpsOnboardingService(
         IReadOnlyList<AdoComment> Comments,
         IReadOnlyList<AdoRevision> Revisions);
 
-    private sealed record AdoWorkItemLink(int TargetWorkItemId, string RelationshipType);
+    internal sealed record AdoWorkItemLink(int TargetWorkItemId, string RelationshipType);
 
-    private sealed record AdoComment(
+    internal sealed record AdoComment(
         string ExternalCommentId,
         string? AuthorDisplayName,
         string CommentText,
         DateTimeOffset? CreatedAtSource,
         string PayloadJson);
 
-    private sealed record AdoRevision(
+    internal sealed record AdoRevision(
         int RevisionNumber,
         string? ChangedByDisplayName,
         DateTimeOffset? ChangedAtSource,

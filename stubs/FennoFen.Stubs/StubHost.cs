@@ -1,6 +1,6 @@
 // Stand-in service for the outside hosts the FennoFen API talks to, which can't be reached here:
-// Microsoft Entra sign-in keys and tokens, the Azure DevOps REST API, Azure Communication Email and
-// the OpenAI Responses API.
+// Microsoft Entra sign-in keys and tokens, the Azure DevOps REST API, Azure Communication Email,
+// the OpenAI Responses API and a Jira Cloud site.
 // It listens on 127.0.0.1, keeps everything in memory and works on what it is sent.
 namespace FennoFen.Stubs;
 
@@ -12,11 +12,13 @@ public static class StubHost
         builder.Services.AddSingleton<EntraStub>();
         builder.Services.AddSingleton<AzureDevOpsStub>();
         builder.Services.AddSingleton<EmailStub>();
+        builder.Services.AddSingleton<JiraStub>();
         var app = builder.Build();
         app.MapEntra();
         app.MapAzureDevOps();
         app.MapEmail();
         app.MapOpenAi();
+        app.MapJira();
         return app;
     }
 
