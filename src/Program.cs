@@ -51,6 +51,7 @@ builder.Services.AddHttpClient<AzureDevOpsWorkItemCommentService>().AddHttpMessa
 builder.Services.AddHttpClient<CodeRepositoryInventoryService>().AddHttpMessageHandler<AzureDevOpsBaseUrlHandler>();
 builder.Services.AddHttpClient<JiraWorkItemWritebackService>();
 builder.Services.AddHttpClient<JiraOnboardingService>();
+builder.Services.AddHttpClient<CodeRepositoryParserService>().AddHttpMessageHandler<AzureDevOpsBaseUrlHandler>();
 
 var app = builder.Build();
 
@@ -300,6 +301,22 @@ project.MapPost("/production-outcomes", async (string projectId, ProductionOutco
     await releases.CaptureOutcomeAsync(projectId, body, cancellationToken);
     return Results.NoContent();
 });
+
+project.MapPost("/code-repositories", async (string projectId, CodeRepositoryOnboardingRequest body, CodeRepositoryInventoryService inventory, CancellationToken cancellationToken) =>
+    OkOrNotFound(await inventory.OnboardAsync(projectId, body, cancellationToken)));
+project.MapGet("/code-repositories", (string projectId, CodeRepositoryInventoryService inventory) => inventory.GetRepositories(projectId));
+project.MapGet("/code-repositories/{repositoryId:guid}/files", (string projectId, Guid repositoryId, int? limit, CodeRepositoryInventoryService inventory) =>
+    inventory.GetFileInventory(projectId, repositoryId, limit ?? 500));
+project.MapPost("/code-repositories/{repositoryId:guid}/parse", async (string projectId, Guid repositoryId, CodeRepositoryParseRequest? body, CodeRepositoryParserService parser, CancellationToken cancellationToken) =>
+    OkOrNotFound(await parser.ParseAsync(projectId, repositoryId, body ?? new CodeRepositoryParseRequest(), cancellationToken)));
+project.MapPost("/code-repositories/{repositoryId:guid}/facts", (string projectId, Guid repositoryId, CodeFactExtractionService facts) =>
+    OkOrNotFound(facts.ExtractFacts(projectId, repositoryId)));
+project.MapGet("/code-repositories/{repositoryId:guid}/facts", (string projectId, Guid repositoryId, int? limit, CodeFactExtractionService facts) =>
+    facts.GetFacts(projectId, repositoryId, limit ?? 500));
+project.MapPost("/code-repositories/{repositoryId:guid}/links", (string projectId, Guid repositoryId, CodeArtifactLinkingService links) =>
+    links.BuildLinks(projectId, repositoryId));
+project.MapGet("/code-repositories/{repositoryId:guid}/links", (string projectId, Guid repositoryId, int? limit, CodeArtifactLinkingService links) =>
+    links.GetLinks(projectId, repositoryId, limit ?? 500));
 
 project.MapPost("/ai-eval/suites", async (string projectId, AiEvalSuiteGenerationRequest body, AiEvalLabService lab, CancellationToken cancellationToken) =>
     OkOrNotFound(await lab.GenerateSuiteAsync(projectId, body, cancellationToken)));

@@ -418,7 +418,7 @@ SET file_extension = EXCLUDED.file_extension,
         IReadOnlyList<CodeFileInventoryItem> Files,
         object? Metadata);
 
-    private sealed record AzureDevOpsRepositoryUrl(
+    internal sealed record AzureDevOpsRepositoryUrl(
         string BaseUrl,
         string Organization,
         string ProjectName,

@@ -19,6 +19,7 @@ public static class StubHost
         app.MapEmail();
         app.MapOpenAi();
         app.MapJira();
+        app.MapAzureDevOpsGit();
         return app;
     }
 

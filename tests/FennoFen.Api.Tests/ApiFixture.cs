@@ -22,6 +22,9 @@ public sealed class ApiFixture : IAsyncLifetime
     public WebApplicationFactory<Program> Factory { get; private set; } = null!;
     public string StubUrl { get; private set; } = "";
 
+    /// <summary>The folder whose sub-folders the stand-in serves as Azure DevOps Git repositories.</summary>
+    public string GitRoot { get; } = Directory.CreateTempSubdirectory("fennofen-git-").FullName;
+
     public async Task InitializeAsync()
     {
         NpgsqlConnection.ClearAllPools();
@@ -32,7 +35,7 @@ public sealed class ApiFixture : IAsyncLifetime
             await new NpgsqlCommand("CREATE DATABASE fennofen_test", admin).ExecuteNonQueryAsync();
         }
 
-        _stubs = StubHost.Build(["--urls", "http://127.0.0.1:0"]);
+        _stubs = StubHost.Build(["--urls", "http://127.0.0.1:0", "--AzureDevOpsGitRoot", GitRoot]);
         await _stubs.StartAsync();
         StubUrl = _stubs.Urls.First();
         Factory = WithSettings(new Dictionary<string, string>());
@@ -102,6 +105,8 @@ public sealed class ApiFixture : IAsyncLifetime
         {
             await _stubs.DisposeAsync();
         }
+
+        Directory.Delete(GitRoot, recursive: true);
     }
 }
 
