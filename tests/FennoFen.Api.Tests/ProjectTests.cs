@@ -36,6 +36,8 @@ public sealed class ProjectTests(ApiFixture fixture)
                 ["Microsoft.VSTS.Common.AcceptanceCriteria"] = "Totals are exact<br>Receipt is sent"
             },
             bug, test);
+        await fixture.SeedWorkItem("org-onboard", "Claims Portal", "Product Backlog Item", "Correct a claim total",
+            new Dictionary<string, object> { ["System.AreaPath"] = "Claims Portal\\Claims" }, bug);
         var owner = await fixture.SignedIn("ada-onboard");
         var guest = fixture.Anonymous();
         var request = new AzureDevOpsOnboardingRequest("https://dev.azure.com/org-onboard/Claims%20Portal", "pat");
@@ -51,16 +53,30 @@ public sealed class ProjectTests(ApiFixture fixture)
         var listed = await owner.GetFromJsonAsync<ProjectRegistration[]>("/api/projects");
         var profile = await owner.GetFromJsonAsync<ProjectSecurityProfile>("/api/projects/claims-portal/security-profile");
 
-        Assert.Equal(("claims-portal", 1, 1, 1), (result!.ProjectId, result.WorkItemCount, result.BugCount, result.TestCaseCount));
-        Assert.Equal(["Billing"], summary!.Modules);
+        Assert.Equal(("claims-portal", 2, 1, 1), (result!.ProjectId, result.WorkItemCount, result.BugCount, result.TestCaseCount));
+        Assert.Equal(["Billing", "Claims"], summary!.Modules);
         Assert.Contains(listed!, project => project.Id == "claims-portal" && project.SourceOrganization == "org-onboard");
         Assert.Equal(("hosted_private", "tenant-a:ada-onboard"), (profile!.SecurityMode, profile.OwnerUserId));
         Assert.DoesNotContain(await guest.GetFromJsonAsync<ProjectRegistration[]>("/api/projects") ?? [], project => project.Id == "claims-portal");
         Assert.Equal(HttpStatusCode.NotFound, (await guest.GetAsync("/api/projects/claims-portal")).StatusCode);
         Assert.Equal(1L, await ApiFixture.Scalar<long>("SELECT count(*) FROM governance.audit_events WHERE project_id = 'claims-portal' AND action = 'onboard'"));
 
-        var stored = await ApiFixture.Scalar<string>("SELECT related_bugs::text || related_tests::text FROM \"project_claims_portal\".work_items");
+        var stored = await ApiFixture.Scalar<string>("SELECT related_bugs::text || related_tests::text FROM \"project_claims_portal\".work_items WHERE title = 'Submit a claim'");
         Assert.Equal($"[{bug}][{test}]", stored);
+    }
+
+    [Fact]
+    public async Task GuestsSeeOnlyTheConfiguredDemoProjects()
+    {
+        await OwnerOf("org-demo", "Claims Modernization", "ada-demo", "ada@contoso.com");
+        await OwnerOf("org-demo", "Private Claims", "ada-demo", "ada@contoso.com");
+        var guest = fixture.Anonymous();
+
+        var listed = await guest.GetFromJsonAsync<ProjectRegistration[]>("/api/projects");
+
+        Assert.Equal(["claims-modernization"], listed!.Select(project => project.Id));
+        Assert.Equal(HttpStatusCode.OK, (await guest.GetAsync("/api/projects/claims-modernization")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await guest.GetAsync("/api/projects/private-claims")).StatusCode);
     }
 
     [Fact]
