@@ -84,6 +84,18 @@ app.Use(async (context, next) =>
 
 AuthUser UserOf(HttpRequest request) => request.HttpContext.RequestServices.GetRequiredService<EntraUserContext>().GetUser(request);
 
+// Signed-in users import into hosted modes only; the project then gets its profile, owner and audit event.
+async Task<T> OnboardAsync<T>(HttpContext http, string securityMode, string sourceSystem, Func<Task<T>> import, Func<T, string> projectIdOf)
+{
+    var user = RequireHostedOnboarding(UserOf(http.Request), securityMode);
+    var result = await import();
+    var projectId = projectIdOf(result);
+    CompleteOnboarding(projectId, securityMode, user, http.RequestServices.GetRequiredService<ProjectSecurityService>(), http.RequestServices.GetRequiredService<ProjectContextStore>());
+    await http.RequestServices.GetRequiredService<GovernanceService>().RecordAuditEventAsync(
+        projectId, user.Id, "onboard", "project", projectId, "succeeded", new { sourceSystem }, http.RequestAborted);
+    return result;
+}
+
 var api = app.MapGroup("/api");
 
 api.MapGet("/auth/me", (HttpRequest request) => UserOf(request));
@@ -104,23 +116,10 @@ api.MapGet("/auth/config", () =>
 api.MapGet("/projects", (HttpRequest request, ProjectContextStore store) =>
     store.GetVisibleProjectRegistrations(UserOf(request), visibility.DemoProjectIds, visibility.IncludeDemoProjectsForSignedInUsers));
 
-api.MapPost("/onboarding/azure-devops", async (AzureDevOpsOnboardingRequest body, HttpRequest request, AzureDevOpsOnboardingService onboarding, ProjectSecurityService security, ProjectContextStore store, GovernanceService governance, CancellationToken cancellationToken) =>
-{
-    var user = RequireHostedOnboarding(UserOf(request), body.SecurityMode);
-    var result = await onboarding.OnboardAsync(body, cancellationToken);
-    CompleteOnboarding(result.ProjectId, body.SecurityMode, user, security, store);
-    await governance.RecordAuditEventAsync(result.ProjectId, user.Id, "onboard", "project", result.ProjectId, "succeeded", new { sourceSystem = "azure-devops" }, cancellationToken);
-    return result;
-});
-
-api.MapPost("/onboarding/jira", async (JiraOnboardingRequest body, HttpRequest request, JiraOnboardingService onboarding, ProjectSecurityService security, ProjectContextStore store, GovernanceService governance, CancellationToken cancellationToken) =>
-{
-    var user = RequireHostedOnboarding(UserOf(request), body.SecurityMode);
-    var result = await onboarding.OnboardAsync(body, cancellationToken);
-    CompleteOnboarding(result.ProjectId, body.SecurityMode, user, security, store);
-    await governance.RecordAuditEventAsync(result.ProjectId, user.Id, "onboard", "project", result.ProjectId, "succeeded", new { sourceSystem = "jira" }, cancellationToken);
-    return result;
-});
+api.MapPost("/onboarding/azure-devops", (AzureDevOpsOnboardingRequest body, HttpContext http, AzureDevOpsOnboardingService onboarding, CancellationToken cancellationToken) =>
+    OnboardAsync(http, body.SecurityMode, "azure-devops", () => onboarding.OnboardAsync(body, cancellationToken), result => result.ProjectId));
+api.MapPost("/onboarding/jira", (JiraOnboardingRequest body, HttpContext http, JiraOnboardingService onboarding, CancellationToken cancellationToken) =>
+    OnboardAsync(http, body.SecurityMode, "jira", () => onboarding.OnboardAsync(body, cancellationToken), result => result.ProjectId));
 
 api.MapGet("/security-modes", (PrivateDeploymentRuntimeService runtime) =>
     runtime.IsPrivateDeployment ? ProjectSecurityService.PrivateDeploymentModes : ProjectSecurityService.Modes);
