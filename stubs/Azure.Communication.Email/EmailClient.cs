@@ -39,10 +39,23 @@ public sealed class EmailClient
             })
         };
         request.Headers.Add("x-ms-access-key", _accessKey);
-        using var response = await Http.SendAsync(request, cancellationToken);
+        using var response = await PostAsync(request, cancellationToken);
         if (!response.IsSuccessStatusCode)
         {
             throw new RequestFailedException((int)response.StatusCode, $"Email send failed with status {(int)response.StatusCode}.");
+        }
+    }
+
+    private static async Task<HttpResponseMessage> PostAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    {
+        try
+        {
+            return await Http.SendAsync(request, cancellationToken);
+        }
+        catch (HttpRequestException exception)
+        {
+            // A transport failure reaches the caller as RequestFailedException, as Azure.Core clients report it.
+            throw new RequestFailedException(exception.Message, exception);
         }
     }
 }

@@ -117,6 +117,21 @@ public sealed class ProjectTests(ApiFixture fixture)
     }
 
     [Fact]
+    public async Task SharingStillChangesWhenTheInviteCannotBeSent()
+    {
+        var token = (await OwnerOf("org-mailfail", "Mail Fail Project", "ada-mailfail", "ada@contoso.com")).DefaultRequestHeaders.Authorization;
+        await using var brokenMail = fixture.WithSettings(new Dictionary<string, string> { ["Email:AcsConnectionString"] = "endpoint=http://127.0.0.1:9/;accesskey=key" });
+        var owner = brokenMail.CreateClient();
+        owner.DefaultRequestHeaders.Authorization = token;
+
+        var result = await (await owner.PutAsJsonAsync("/api/projects/mail-fail-project/sharing", new ProjectSharingUpdateRequest("tenant_domain", "team@contoso.com")))
+            .Content.ReadFromJsonAsync<ProjectSharingUpdateResult>();
+
+        Assert.Equal(("tenant_domain", false), (result!.Sharing.SharingMode, result.EmailSent));
+        Assert.StartsWith("Invite email could not be sent", result.EmailWarning);
+    }
+
+    [Fact]
     public async Task SharingIsRefusedToAnOwnerWithoutAWorkEmailDomain()
     {
         var owner = await OwnerOf("org-nodomain", "No Domain Project", "ada-nodomain", "ada-without-domain");
