@@ -82,7 +82,9 @@ app.Use(async (context, next) =>
     }
 });
 
-AuthUser UserOf(HttpRequest request) => request.HttpContext.RequestServices.GetRequiredService<EntraUserContext>().GetUser(request);
+// The token is checked once a request: the project filter and the route share the user.
+AuthUser UserOf(HttpRequest request) => (AuthUser)(request.HttpContext.Items[nameof(AuthUser)] ??=
+    request.HttpContext.RequestServices.GetRequiredService<EntraUserContext>().GetUser(request));
 
 // Signed-in users import into hosted modes only; the project then gets its profile, owner and audit event.
 async Task<T> OnboardAsync<T>(HttpContext http, string securityMode, string sourceSystem, Func<Task<T>> import, Func<T, string> projectIdOf)
