@@ -161,9 +161,11 @@ public sealed class KnowledgeStore
     {
         var schema = ProjectSchemaNames.Quote(project.ContextSchema);
 
-        using var connection = _dataSource.OpenConnection();
         // The old facts are deleted before the new ones are inserted. The inserts below have no ON
-        // CONFLICT, so two facts with the same id in the list make the insert throw.
+        // CONFLICT, so each fact id is written once: the first fact with that id is kept.
+        facts = facts.DistinctBy(fact => fact.Id).ToArray();
+
+        using var connection = _dataSource.OpenConnection();
         using (var delete = new NpgsqlCommand($"DELETE FROM {schema}.knowledge_facts WHERE project_id = @project_id", connection))
         {
             delete.Parameters.AddWithValue("project_id", project.Id);

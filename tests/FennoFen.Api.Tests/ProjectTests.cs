@@ -24,8 +24,9 @@ public sealed class ProjectTests(ApiFixture fixture)
     [Fact]
     public async Task SignedInUserOnboardsLinkedWorkItemsAndReadsTheProjectBack()
     {
-        var bug = await fixture.SeedWorkItem("org-onboard", "Claims Portal", "Bug", "Claim total rounds wrongly",
-            new Dictionary<string, object> { ["Microsoft.VSTS.Common.Severity"] = "1 - Critical", ["System.AreaPath"] = "Claims Portal\\Billing" });
+        var bugFields = new Dictionary<string, object> { ["Microsoft.VSTS.Common.Severity"] = "1 - Critical", ["System.AreaPath"] = "Claims Portal\\Billing" };
+        var bug = await fixture.SeedWorkItem("org-onboard", "Claims Portal", "Bug", "Claim total rounds wrongly", bugFields);
+        await fixture.SeedWorkItem("org-onboard", "Claims Portal", "Bug", "Claim total rounds wrongly", bugFields);
         var test = await fixture.SeedWorkItem("org-onboard", "Claims Portal", "Test Case", "Verify claim totals",
             new Dictionary<string, object> { ["System.Tags"] = "Automated; LastRun:Passed" });
         await fixture.SeedWorkItem("org-onboard", "Claims Portal", "Product Backlog Item", "Submit a claim",
@@ -53,7 +54,7 @@ public sealed class ProjectTests(ApiFixture fixture)
         var listed = await owner.GetFromJsonAsync<ProjectRegistration[]>("/api/projects");
         var profile = await owner.GetFromJsonAsync<ProjectSecurityProfile>("/api/projects/claims-portal/security-profile");
 
-        Assert.Equal(("claims-portal", 2, 1, 1), (result!.ProjectId, result.WorkItemCount, result.BugCount, result.TestCaseCount));
+        Assert.Equal(("claims-portal", 2, 2, 1), (result!.ProjectId, result.WorkItemCount, result.BugCount, result.TestCaseCount));
         Assert.Equal(["Billing", "Claims"], summary!.Modules);
         Assert.Contains(listed!, project => project.Id == "claims-portal" && project.SourceOrganization == "org-onboard");
         Assert.Equal(("hosted_private", "tenant-a:ada-onboard"), (profile!.SecurityMode, profile.OwnerUserId));
