@@ -284,6 +284,7 @@ public sealed class PbiAnalysisSessionService
     {
         return draft with
         {
+            Description = draft.Description ?? string.Empty,
             AcceptanceCriteria = draft.AcceptanceCriteria ?? Array.Empty<string>(),
             Modules = draft.Modules ?? Array.Empty<string>(),
         };

@@ -148,7 +148,7 @@ public sealed class IntelligenceTests(ApiFixture fixture)
     public async Task GapSessionIsAnsweredReopenedReanalysedAndGenerated()
     {
         var (owner, story, _, _) = await Onboarded();
-        var draft = new DraftWorkItemAnalysisRequest("Upload a doctor's note", "Employees attach a note to a sick leave claim", ["Note is stored"], "Claims", "Sprint 7", ["Claims"]);
+        var draft = new DraftWorkItemAnalysisRequest("Upload a doctor's note", null, ["Note is stored"], "Claims", "Sprint 7", ["Claims"]);
 
         var session = await (await owner.PostAsJsonAsync($"{Project}/pbi-sessions", new PbiAnalysisSessionCreateRequest(draft, null))).Content.ReadFromJsonAsync<PbiAnalysisSession>();
         var blocking = session!.Questions.First(question => question.Severity == PbiGapSeverity.Blocking);
