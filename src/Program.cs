@@ -184,18 +184,23 @@ project.MapPost("/refresh", async (string projectId, ProjectRefreshRequest body,
 
     var securityMode = body.SecurityMode ?? ProjectSecurityService.HostedPrivate;
     var user = RequireHostedOnboarding(UserOf(request), securityMode);
+    if (!store.CanManageProject(projectId, user))
+    {
+        throw new UnauthorizedAccessException("Only the project owner can refresh the project.");
+    }
+
     switch (body.SourceSystem)
     {
         case "azure-devops":
             var parsed = AzureDevOpsProjectUrl.Parse(body.ProjectUrl ?? "");
-            RequireSameProject(parsed.ProjectName, registration);
+            RequireSameProject("azure-devops", parsed.Organization, parsed.ProjectName, registration);
             var result = await onboarding.OnboardAsync(
                 new AzureDevOpsOnboardingRequest(body.ProjectUrl!, body.PersonalAccessToken ?? "", body.MaxWorkItems, true, body.AuthType ?? "pat", body.AccessToken, securityMode),
                 cancellationToken);
             CompleteOnboarding(result.ProjectId, securityMode, user, security, store);
             return Results.Ok(result);
         case "jira":
-            RequireSameProject(body.ProjectKey ?? "", registration);
+            RequireSameProject("jira", new Uri(body.SiteUrl?.Trim() ?? "").Host, body.ProjectKey ?? "", registration);
             var jiraResult = await jiraOnboarding.OnboardAsync(
                 new JiraOnboardingRequest(body.SiteUrl ?? "", body.Email ?? "", body.ApiToken ?? "", body.ProjectKey!, body.MaxIssues, true, securityMode),
                 cancellationToken);
@@ -360,11 +365,13 @@ static AuthUser RequireHostedOnboarding(AuthUser user, string securityMode)
     return user;
 }
 
-static void RequireSameProject(string sourceProjectName, ProjectRegistration registration)
+static void RequireSameProject(string sourceSystem, string organization, string sourceProjectName, ProjectRegistration registration)
 {
-    if (!sourceProjectName.Equals(registration.SourceProjectName, StringComparison.OrdinalIgnoreCase))
+    if (sourceSystem != registration.SourceSystem
+        || !organization.Equals(registration.SourceOrganization, StringComparison.OrdinalIgnoreCase)
+        || !sourceProjectName.Equals(registration.SourceProjectName, StringComparison.OrdinalIgnoreCase))
     {
-        throw new InvalidOperationException($"The refresh source must be the project '{registration.SourceProjectName}'.");
+        throw new InvalidOperationException($"The refresh source must be the {registration.SourceSystem} project '{registration.SourceProjectName}' of '{registration.SourceOrganization}'.");
     }
 }
 

@@ -91,11 +91,14 @@ public sealed class ProjectTests(ApiFixture fixture)
         var refresh = new ProjectRefreshRequest("azure-devops", "https://dev.azure.com/org-refresh/Refresh%20Project", "pat");
         var result = await (await owner.PostAsJsonAsync("/api/projects/refresh-project/refresh", refresh)).Content.ReadFromJsonAsync<AzureDevOpsOnboardingResult>();
         var otherProject = await owner.PostAsJsonAsync("/api/projects/refresh-project/refresh", refresh with { ProjectUrl = "https://dev.azure.com/org-refresh/Other" });
+        var otherOrganization = await owner.PostAsJsonAsync("/api/projects/refresh-project/refresh", refresh with { ProjectUrl = "https://dev.azure.com/org-elsewhere/Refresh%20Project" });
+        var otherSystem = await owner.PostAsJsonAsync("/api/projects/refresh-project/refresh", new ProjectRefreshRequest("jira", SiteUrl: "http://org-refresh", Email: "ada@contoso.com", ApiToken: "token", ProjectKey: "Refresh Project"));
 
         Assert.Equal(2, result!.WorkItemCount);
         Assert.Contains("incremental", result.Message);
         Assert.Equal(1, await ApiFixture.Scalar<int>("SELECT imported_artifact_count FROM fennofen_core.ingestion_runs WHERE project_id = 'refresh-project' ORDER BY id DESC LIMIT 1"));
-        Assert.Equal(HttpStatusCode.BadRequest, otherProject.StatusCode);
+        Assert.Equal((HttpStatusCode.BadRequest, HttpStatusCode.BadRequest, HttpStatusCode.BadRequest), (otherProject.StatusCode, otherOrganization.StatusCode, otherSystem.StatusCode));
+        Assert.Equal("org-refresh", await ApiFixture.Scalar<string>("SELECT source_organization FROM fennofen_core.projects WHERE id = 'refresh-project'"));
     }
 
     [Fact]
@@ -115,6 +118,8 @@ public sealed class ProjectTests(ApiFixture fixture)
         Assert.Contains(emails!, email => email.GetProperty("recipients").GetProperty("to")[0].GetProperty("address").GetString() == "team@contoso.com");
         Assert.Equal(HttpStatusCode.OK, (await colleague.GetAsync("/api/projects/shared-project")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await colleague.PutAsJsonAsync("/api/projects/shared-project/sharing", new ProjectSharingUpdateRequest("owner_only"))).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await colleague.PostAsJsonAsync("/api/projects/shared-project/refresh",
+            new ProjectRefreshRequest("azure-devops", "https://dev.azure.com/org-share/Shared%20Project", "pat"))).StatusCode);
     }
 
     [Fact]
