@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net.Http.Headers;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using FennoFen.Api.Models;
 using Npgsql;
 using NpgsqlTypes;
@@ -13,12 +14,14 @@ public sealed class CodeRepositoryInventoryService
     private readonly HttpClient _http;
     private readonly NpgsqlDataSource _dataSource;
     private readonly ProjectContextStore _projectStore;
+    private readonly string? _localRepositoryRoot;
 
-    public CodeRepositoryInventoryService(HttpClient httpClient, NpgsqlDataSource dataSource, ProjectContextStore projectStore)
+    public CodeRepositoryInventoryService(HttpClient httpClient, NpgsqlDataSource dataSource, ProjectContextStore projectStore, IConfiguration configuration)
     {
         _http = httpClient;
         _dataSource = dataSource;
         _projectStore = projectStore;
+        _localRepositoryRoot = configuration["CodeRepositories:LocalRoot"];
     }
 
     public async Task<CodeRepositoryInventoryResult?> OnboardAsync(
@@ -141,7 +144,7 @@ LIMIT @limit
         repositoryResponse.EnsureSuccessStatusCode();
         using var repositoryDocument = JsonDocument.Parse(await repositoryResponse.Content.ReadAsStringAsync(cancellationToken));
         var repositoryRoot = repositoryDocument.RootElement;
-        var defaultBranch = request.Branch ?? TrimRef(repositoryRoot.GetProperty("defaultBranch").GetString());
+        var defaultBranch = request.Branch ?? (repositoryRoot.TryGetProperty("defaultBranch", out var branchElement) ? TrimRef(branchElement.GetString()) : null);
         var currentCommit = (string?)null;
 
         var treeUrl = $"{repositoryUrl.BaseUrl}/{Uri.EscapeDataString(repositoryUrl.ProjectName)}/_apis/git/repositories/{Uri.EscapeDataString(repositoryUrl.RepositoryName)}/items?recursionLevel=Full&includeContentMetadata=true&api-version=7.1";
@@ -179,22 +182,26 @@ LIMIT @limit
             });
     }
 
-    private static async Task<RepositoryInventory> BuildGitInventoryAsync(CodeRepositoryOnboardingRequest request, CancellationToken cancellationToken)
+    private async Task<RepositoryInventory> BuildGitInventoryAsync(CodeRepositoryOnboardingRequest request, CancellationToken cancellationToken)
     {
-        if (!Directory.Exists(request.RepositoryUrl))
+        // Only a repository inside the folder set by CodeRepositories:LocalRoot is read.
+        var root = string.IsNullOrWhiteSpace(_localRepositoryRoot) ? null : Path.TrimEndingDirectorySeparator(Path.GetFullPath(_localRepositoryRoot)) + Path.DirectorySeparatorChar;
+        if (root is null || !Path.GetFullPath(request.RepositoryUrl).StartsWith(root, StringComparison.Ordinal) || !Directory.Exists(request.RepositoryUrl))
         {
-            throw new InvalidOperationException("Generic git source inventory currently requires a local repository path.");
+            throw new InvalidOperationException("Generic git source inventory currently requires a local repository path inside the folder set by CodeRepositories:LocalRoot.");
         }
 
-        var branch = request.Branch ?? (await RunGitAsync(request.RepositoryUrl, "rev-parse --abbrev-ref HEAD", cancellationToken)).Trim();
-        var commit = (await RunGitAsync(request.RepositoryUrl, "rev-parse HEAD", cancellationToken)).Trim();
-        var fileList = await RunGitAsync(request.RepositoryUrl, "ls-files -z", cancellationToken);
-        var files = fileList.Split('\0', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Select(path =>
+        // Files, sizes and commit all come from the branch that is stored, checked out or not.
+        var branch = request.Branch ?? (await RunGitAsync(request.RepositoryUrl, ["rev-parse", "--abbrev-ref", "HEAD"], cancellationToken)).Trim();
+        var commit = (await RunGitAsync(request.RepositoryUrl, ["rev-parse", "--verify", "--end-of-options", $"{branch}^{{commit}}"], cancellationToken)).Trim();
+        var fileList = await RunGitAsync(request.RepositoryUrl, ["ls-tree", "-r", "-l", "-z", commit], cancellationToken);
+        var files = fileList.Split('\0', StringSplitOptions.RemoveEmptyEntries)
+            .Select(entry =>
             {
-                var fullPath = Path.Combine(request.RepositoryUrl, path.Replace('/', Path.DirectorySeparatorChar));
-                long? size = File.Exists(fullPath) ? new FileInfo(fullPath).Length : null;
-                return BuildFileItem(path.Replace('\\', '/'), size, "git");
+                // Each entry is "<mode> <type> <object> <size>\t<path>".
+                var tab = entry.IndexOf('\t');
+                long? size = long.TryParse(entry[..tab].Split(' ', StringSplitOptions.RemoveEmptyEntries)[^1], out var parsedSize) ? parsedSize : null;
+                return BuildFileItem(entry[(tab + 1)..], size, "git");
             })
             .ToArray();
 
@@ -355,13 +362,14 @@ SET file_extension = EXCLUDED.file_extension,
 
     private static bool IsTestFile(string filePath)
     {
-        return filePath.Contains("test", StringComparison.OrdinalIgnoreCase) ||
-               filePath.Contains("spec", StringComparison.OrdinalIgnoreCase);
+        // A test or spec word of its own ("tests/", "claim.spec.ts", "test_claim.py") or a
+        // PascalCase suffix ("ClaimTests.cs"), so words such as "latest" or "special" don't count.
+        return Regex.IsMatch(filePath, "(?i:(^|[/._-])(tests?|specs?)([/._-]|$))|(Tests?|Specs?)([A-Z/._-]|$)");
     }
 
     private static bool IsGeneratedFile(string filePath)
     {
-        var normalized = filePath.Replace('\\', '/');
+        var normalized = "/" + filePath.Replace('\\', '/');
         return normalized.Contains("/bin/", StringComparison.OrdinalIgnoreCase) ||
                normalized.Contains("/obj/", StringComparison.OrdinalIgnoreCase) ||
                normalized.Contains("/node_modules/", StringComparison.OrdinalIgnoreCase) ||
@@ -372,7 +380,7 @@ SET file_extension = EXCLUDED.file_extension,
                normalized.EndsWith(".generated.cs", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static async Task<string> RunGitAsync(string repositoryPath, string arguments, CancellationToken cancellationToken)
+    internal static async Task<string> RunGitAsync(string repositoryPath, IEnumerable<string> arguments, CancellationToken cancellationToken)
     {
         var startInfo = new ProcessStartInfo
         {
@@ -384,7 +392,7 @@ SET file_extension = EXCLUDED.file_extension,
         };
         startInfo.ArgumentList.Add("-C");
         startInfo.ArgumentList.Add(repositoryPath);
-        foreach (var argument in arguments.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+        foreach (var argument in arguments)
         {
             startInfo.ArgumentList.Add(argument);
         }
@@ -428,7 +436,7 @@ SET file_extension = EXCLUDED.file_extension,
         {
             var uri = new Uri(value);
             var parts = uri.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length < 3 || !parts.Contains("_git", StringComparer.OrdinalIgnoreCase))
+            if (parts.Length < 3 || !parts.Contains("_git", StringComparer.OrdinalIgnoreCase) || parts[^1].Equals("_git", StringComparison.OrdinalIgnoreCase))
             {
                 throw new UriFormatException("Azure DevOps Git repository URL must look like https://dev.azure.com/{org}/{project}/_git/{repo}.");
             }

@@ -37,8 +37,9 @@ public sealed partial class CodeRepositoryParserService(HttpClient httpClient, N
         var entities = new List<ParsedCodeEntity>();
         foreach (var file in files)
         {
+            // A local repository is read at the inventoried commit, which need not be checked out.
             var text = repository.SourceType == "git"
-                ? await File.ReadAllTextAsync(Path.Combine(repository.Url, file), cancellationToken)
+                ? await CodeRepositoryInventoryService.RunGitAsync(repository.Url, ["show", $"{repository.CurrentCommit}:{file}"], cancellationToken)
                 : await ReadAzureDevOpsFileAsync(repository, file, request.PersonalAccessToken, cancellationToken);
             entities.AddRange(Parse(file, text));
         }

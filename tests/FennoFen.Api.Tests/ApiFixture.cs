@@ -47,6 +47,7 @@ public sealed class ApiFixture : IAsyncLifetime
             builder.UseSetting("Database:ConnectionString", ConnectionString);
             builder.UseSetting("Entra:Instance", StubUrl);
             builder.UseSetting("AzureDevOps:BaseUrl", StubUrl);
+            builder.UseSetting("CodeRepositories:LocalRoot", GitRoot);
             builder.UseSetting("OpenAI:BaseUrl", StubUrl + "/v1");
             builder.UseSetting("Email:AcsConnectionString", $"endpoint={StubUrl}/;accesskey=test-key");
             foreach (var (key, value) in settings)

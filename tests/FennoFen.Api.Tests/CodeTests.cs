@@ -69,6 +69,20 @@ public sealed class CodeTests(ApiFixture fixture)
         var files = await owner.GetFromJsonAsync<CodeFileInventoryItem[]>($"{Project}/code-repositories/{repository}/files");
         var unknownSource = await owner.PostAsJsonAsync($"{Project}/code-repositories", new CodeRepositoryOnboardingRequest("svn", folder));
         var notGit = await owner.PostAsJsonAsync($"{Project}/code-repositories", new CodeRepositoryOnboardingRequest("git", Directory.CreateTempSubdirectory().FullName));
+        var outside = Directory.CreateTempSubdirectory().FullName;
+        Write(outside, "Claims.cs", "class Claims {}");
+        Commit(outside, "init", "-q", "-b", "main");
+        var outsideRoot = await owner.PostAsJsonAsync($"{Project}/code-repositories", new CodeRepositoryOnboardingRequest("git", Path.Combine(fixture.GitRoot, "..", Path.GetFileName(outside))));
+        var branched = Path.Combine(fixture.GitRoot, "claims-branch");
+        Write(branched, "src/Claims.cs", "class Claims {}");
+        Commit(branched, "init", "-q", "-b", "main");
+        Write(branched, "src/Refunds.cs", "class Refunds {}");
+        Commit(branched, "checkout", "-q", "-b", "feature");
+        Git(branched, "checkout", "-q", "main");
+        var feature = await (await owner.PostAsJsonAsync($"{Project}/code-repositories", new CodeRepositoryOnboardingRequest("git", branched, Branch: "feature")))
+            .Content.ReadFromJsonAsync<CodeRepositoryInventoryResult>();
+        var parsedFeature = await (await owner.PostAsJsonAsync($"{Project}/code-repositories/{feature!.RepositoryId}/parse", new CodeRepositoryParseRequest()))
+            .Content.ReadFromJsonAsync<CodeRepositoryParseResult>();
 
         Assert.Equal((5, "main"), (azure!.FileCount, azure.DefaultBranch));
         Assert.Equal(["azure-devops-git", "git"], repositories!.Select(item => item.SourceType).Order());
@@ -76,6 +90,9 @@ public sealed class CodeTests(ApiFixture fixture)
         Assert.Contains(files, file => file.FilePath == "tests/Claims.Tests/SickLeaveTests.cs" && file.IsTestFile && file.Language == "C#");
         Assert.Equal(HttpStatusCode.BadRequest, unknownSource.StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, notGit.StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, outsideRoot.StatusCode);
+        Assert.Equal((2, "feature", 2), (feature.FileCount, feature.DefaultBranch, parsedFeature!.ParsedFileCount));
+        Assert.Contains(feature.SampleFiles, file => file.FilePath == "src/Refunds.cs");
     }
 
     [Fact]
@@ -125,6 +142,14 @@ public sealed class CodeTests(ApiFixture fixture)
         var file = Path.Combine(folder, path);
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         File.WriteAllText(file, text);
+    }
+
+    /// <summary>Runs the git command given, then commits every file of the folder.</summary>
+    private static void Commit(string folder, params string[] arguments)
+    {
+        Git(folder, arguments);
+        Git(folder, "add", "-A");
+        Git(folder, "-c", "user.name=Ada", "-c", "user.email=ada@contoso.com", "commit", "-q", "-m", "Claims code");
     }
 
     private static void Git(string folder, params string[] arguments)
