@@ -1,6 +1,7 @@
 using FennoFen.Api.Models;
 using FennoFen.Api.Services;
 using FennoFen.Api.Services.Ai;
+using Microsoft.AspNetCore.DataProtection;
 using Npgsql;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -22,6 +23,8 @@ builder.Services.AddSingleton<DemoRequestStore>();
 builder.Services.AddSingleton<DataDeletionRequestStore>();
 builder.Services.AddSingleton<GovernanceService>();
 builder.Services.AddSingleton<PbiAnalysisSessionStore>();
+builder.Services.AddDataProtection();
+builder.Services.AddSingleton(services => services.GetRequiredService<IDataProtectionProvider>().CreateProtector("FennoFen.ConnectorCredentials"));
 builder.Services.AddScoped<KnowledgeExtractionService>();
 builder.Services.AddScoped<EmbeddingService>();
 builder.Services.AddScoped<KnowledgeStore>();

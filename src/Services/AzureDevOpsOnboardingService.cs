@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using FennoFen.Api.Models;
+using Microsoft.AspNetCore.DataProtection;
 using Npgsql;
 using NpgsqlTypes;
 
@@ -13,7 +14,8 @@ public sealed partial class AzureDevOpsOnboardingService(
     NpgsqlDataSource dataSource,
     ProjectContextStore projectStore,
     KnowledgeExtractionService knowledgeExtractor,
-    KnowledgeStore knowledgeStore)
+    KnowledgeStore knowledgeStore,
+    IDataProtector credentialProtector)
 {
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
@@ -55,7 +57,7 @@ public sealed partial class AzureDevOpsOnboardingService(
                 "completed",
                 $"Created schema {updatedProject.ContextSchema} and imported Azure DevOps context using {runType} sync.");
         }
-        catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or JsonException)
+        catch (Exception ex)
         {
             var retryable = ex is HttpRequestException;
             FailIngestionRun(connection, ingestionRunId, projectId, "azure_devops_onboarding_failed", ex.Message, retryable);
@@ -524,7 +526,7 @@ public sealed partial class AzureDevOpsOnboardingService(
         command.ExecuteNonQuery();
     }
 
-    private static void UpsertProject(
+    private void UpsertProject(
         NpgsqlConnection connection,
         string projectId,
         AzureDevOpsProjectUrl parsed,
@@ -562,7 +564,7 @@ public sealed partial class AzureDevOpsOnboardingService(
         connectionCommand.Parameters.AddWithValue("auth_type", request.AuthType);
         var useStoredCredential = request.AuthType.Equals("pat", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(request.PersonalAccessToken);
         connectionCommand.Parameters.AddWithValue("credential_secret", useStoredCredential
-            ? Convert.ToBase64String(Encoding.UTF8.GetBytes(request.PersonalAccessToken!))
+            ? credentialProtector.Protect(request.PersonalAccessToken!)
             : DBNull.Value);
         connectionCommand.Parameters.AddWithValue("credential_status", useStoredCredential ? "configured" : "not-stored");
         connectionCommand.ExecuteNonQuery();
@@ -851,13 +853,16 @@ public sealed partial class AzureDevOpsOnboardingService(
         command.Parameters.AddWithValue("message", message);
         command.ExecuteNonQuery();
 
+        // The watermark is the time the run started, so items changed during the import are
+        // fetched again by the next incremental sync.
         using var connectionUpdate = new NpgsqlCommand("""
             UPDATE fennofen_core.azure_devops_connections
             SET last_successful_sync_at = now(),
-                last_sync_watermark = now()
+                last_sync_watermark = (SELECT started_at FROM fennofen_core.ingestion_runs WHERE id = @id)
             WHERE project_id = @project_id
             """, connection);
         connectionUpdate.Parameters.AddWithValue("project_id", projectId);
+        connectionUpdate.Parameters.AddWithValue("id", ingestionRunId);
         connectionUpdate.ExecuteNonQuery();
     }
 

@@ -1,7 +1,9 @@
 using System.Net.Http.Headers;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using FennoFen.Api.Models;
+using Microsoft.AspNetCore.DataProtection;
 using Npgsql;
 
 namespace FennoFen.Api.Services;
@@ -17,17 +19,20 @@ public sealed class AzureDevOpsWorkItemCommentService
     private readonly PbiAnalysisSessionService _sessionService;
     private readonly ProjectContextStore _projectStore;
     private readonly NpgsqlDataSource _dataSource;
+    private readonly IDataProtector _credentialProtector;
 
     public AzureDevOpsWorkItemCommentService(
         HttpClient httpClient,
         PbiAnalysisSessionService sessionService,
         ProjectContextStore projectStore,
-        NpgsqlDataSource dataSource)
+        NpgsqlDataSource dataSource,
+        IDataProtector credentialProtector)
     {
         _httpClient = httpClient;
         _sessionService = sessionService;
         _projectStore = projectStore;
         _dataSource = dataSource;
+        _credentialProtector = credentialProtector;
     }
 
     public async Task<AzureDevOpsCommentResult?> PostGapQuestionsAsync(
@@ -318,7 +323,7 @@ public sealed class AzureDevOpsWorkItemCommentService
             reader.IsDBNull(4) ? "not-configured" : reader.GetString(4));
     }
 
-    private static AzureDevOpsTarget BuildTarget(
+    private AzureDevOpsTarget BuildTarget(
         string projectId,
         string? projectUrl,
         string? accessToken,
@@ -347,8 +352,8 @@ public sealed class AzureDevOpsWorkItemCommentService
             throw new InvalidOperationException("The stored Azure DevOps connector credential can only be used with the connected organization. Supply an access token for a different organization.");
         }
 
-        // A supplied token is used as is. A stored secret is base64-decoded first, and an
-        // undecodable secret becomes null, so it ends in the "requires a configured connector
+        // A supplied token is used as is. A stored secret is decrypted first, and an
+        // undecryptable secret becomes null, so it ends in the "requires a configured connector
         // credential" error below.
         var secret = explicitCredential
             ? accessToken
@@ -471,10 +476,10 @@ public sealed class AzureDevOpsWorkItemCommentService
     };
 
     /// <summary>
-    /// Returns null for a blank value or text that is not valid base64, and never throws on bad
+    /// Returns null for a blank value or text that does not decrypt, and never throws on bad
     /// input.
     /// </summary>
-    private static string? DecodeSecret(string? encodedSecret)
+    private string? DecodeSecret(string? encodedSecret)
     {
         if (string.IsNullOrWhiteSpace(encodedSecret))
         {
@@ -483,9 +488,9 @@ public sealed class AzureDevOpsWorkItemCommentService
 
         try
         {
-            return Encoding.UTF8.GetString(Convert.FromBase64String(encodedSecret));
+            return _credentialProtector.Unprotect(encodedSecret);
         }
-        catch (FormatException)
+        catch (CryptographicException)
         {
             return null;
         }

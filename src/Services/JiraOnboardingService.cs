@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using FennoFen.Api.Models;
+using Microsoft.AspNetCore.DataProtection;
 using Npgsql;
 
 namespace FennoFen.Api.Services;
@@ -16,7 +17,8 @@ public sealed class JiraOnboardingService(
     NpgsqlDataSource dataSource,
     ProjectContextStore projectStore,
     KnowledgeExtractionService knowledgeExtractor,
-    KnowledgeStore knowledgeStore)
+    KnowledgeStore knowledgeStore,
+    IDataProtector credentialProtector)
 {
     private const string IssueFields = "summary,issuetype,status,priority,components,labels,description,issuelinks,parent,assignee,created,updated";
 
@@ -60,11 +62,12 @@ public sealed class JiraOnboardingService(
             using (var watermark = new NpgsqlCommand("""
                 UPDATE fennofen_core.jira_connections
                 SET last_successful_sync_at = now(),
-                    last_sync_watermark = now()
+                    last_sync_watermark = (SELECT started_at FROM fennofen_core.ingestion_runs WHERE id = @id)
                 WHERE project_id = @project_id
                 """, connection))
             {
                 watermark.Parameters.AddWithValue("project_id", projectId);
+                watermark.Parameters.AddWithValue("id", ingestionRunId);
                 watermark.ExecuteNonQuery();
             }
 
@@ -79,7 +82,7 @@ public sealed class JiraOnboardingService(
                 "completed",
                 $"Created schema {updatedProject.ContextSchema} and imported Jira context using {runType} sync.");
         }
-        catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or JsonException)
+        catch (Exception ex)
         {
             AzureDevOpsOnboardingService.FailIngestionRun(connection, ingestionRunId, projectId, "jira_onboarding_failed", ex.Message, ex is HttpRequestException);
             throw;
@@ -192,7 +195,7 @@ public sealed class JiraOnboardingService(
         _ => ""
     };
 
-    private static void UpsertProject(
+    private void UpsertProject(
         NpgsqlConnection connection,
         string projectId,
         string projectName,
@@ -232,7 +235,7 @@ public sealed class JiraOnboardingService(
         connectionCommand.Parameters.AddWithValue("site_url", siteUrl);
         connectionCommand.Parameters.AddWithValue("jira_project_key", projectKey);
         connectionCommand.Parameters.AddWithValue("credential_email", request.Email.Trim());
-        connectionCommand.Parameters.AddWithValue("credential_secret", Convert.ToBase64String(Encoding.UTF8.GetBytes(request.ApiToken)));
+        connectionCommand.Parameters.AddWithValue("credential_secret", credentialProtector.Protect(request.ApiToken));
         connectionCommand.Parameters.AddWithValue("credential_status", "configured");
         connectionCommand.ExecuteNonQuery();
     }

@@ -1,7 +1,9 @@
 using System.Net.Http.Headers;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using FennoFen.Api.Models;
+using Microsoft.AspNetCore.DataProtection;
 
 namespace FennoFen.Api.Services;
 
@@ -9,7 +11,8 @@ public sealed class JiraWorkItemWritebackService(
     HttpClient httpClient,
     PbiAnalysisSessionService sessionService,
     ProjectContextStore projectStore,
-    Npgsql.NpgsqlDataSource dataSource)
+    Npgsql.NpgsqlDataSource dataSource,
+    IDataProtector credentialProtector)
 {
     /// <summary>
     /// Web defaults give camelCase names; the anonymous body objects already use Jira's lowercase
@@ -283,8 +286,8 @@ public sealed class JiraWorkItemWritebackService(
         var siteUrl = reader.GetString(0);
         var projectKey = reader.GetString(1);
         var email = reader.IsDBNull(2) ? null : reader.GetString(2);
-        // The stored secret is base64-decoded. A value that is not valid base64 decodes to null
-        // and is reported as missing credentials, not as a format error.
+        // The stored secret is decrypted. A value that does not decrypt gives null and is reported
+        // as missing credentials, not as a format error.
         var token = DecodeSecret(reader.IsDBNull(3) ? null : reader.GetString(3));
         var credentialStatus = reader.IsDBNull(4) ? "not-configured" : reader.GetString(4);
         // A connection row without a usable email or token is rejected here, before any HTTP
@@ -446,7 +449,7 @@ public sealed class JiraWorkItemWritebackService(
             root.TryGetProperty("self", out var self) ? self.GetString() : null);
     }
 
-    private static string? DecodeSecret(string? encodedSecret)
+    private string? DecodeSecret(string? encodedSecret)
     {
         if (string.IsNullOrWhiteSpace(encodedSecret))
         {
@@ -455,9 +458,9 @@ public sealed class JiraWorkItemWritebackService(
 
         try
         {
-            return Encoding.UTF8.GetString(Convert.FromBase64String(encodedSecret));
+            return credentialProtector.Unprotect(encodedSecret);
         }
-        catch (FormatException)
+        catch (CryptographicException)
         {
             return null;
         }

@@ -61,6 +61,7 @@ public sealed class ProjectTests(ApiFixture fixture)
         Assert.DoesNotContain(await guest.GetFromJsonAsync<ProjectRegistration[]>("/api/projects") ?? [], project => project.Id == "claims-portal");
         Assert.Equal(HttpStatusCode.NotFound, (await guest.GetAsync("/api/projects/claims-portal")).StatusCode);
         Assert.Equal(1L, await ApiFixture.Scalar<long>("SELECT count(*) FROM governance.audit_events WHERE project_id = 'claims-portal' AND action = 'onboard'"));
+        Assert.NotEqual(Convert.ToBase64String("pat"u8.ToArray()), await ApiFixture.Scalar<string>("SELECT credential_secret FROM fennofen_core.azure_devops_connections WHERE project_id = 'claims-portal'"));
 
         var stored = await ApiFixture.Scalar<string>("SELECT related_bugs::text || related_tests::text FROM \"project_claims_portal\".work_items WHERE title = 'Submit a claim'");
         Assert.Equal($"[{bug}][{test}]", stored);
@@ -97,6 +98,7 @@ public sealed class ProjectTests(ApiFixture fixture)
         Assert.Equal(2, result!.WorkItemCount);
         Assert.Contains("incremental", result.Message);
         Assert.Equal(1, await ApiFixture.Scalar<int>("SELECT imported_artifact_count FROM fennofen_core.ingestion_runs WHERE project_id = 'refresh-project' ORDER BY id DESC LIMIT 1"));
+        Assert.True(await ApiFixture.Scalar<bool>("SELECT c.last_sync_watermark = r.started_at FROM fennofen_core.azure_devops_connections c JOIN fennofen_core.ingestion_runs r ON r.project_id = c.project_id WHERE c.project_id = 'refresh-project' ORDER BY r.id DESC LIMIT 1"));
         Assert.Equal((HttpStatusCode.BadRequest, HttpStatusCode.BadRequest, HttpStatusCode.BadRequest), (otherProject.StatusCode, otherOrganization.StatusCode, otherSystem.StatusCode));
         Assert.Equal("org-refresh", await ApiFixture.Scalar<string>("SELECT source_organization FROM fennofen_core.projects WHERE id = 'refresh-project'"));
     }
