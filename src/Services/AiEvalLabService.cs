@@ -85,17 +85,24 @@ public sealed class AiEvalLabService
 
         var runId = _evalStore.CreateRun(projectId, suite.Id, suite.Cases.Count);
         // Batch size is clamped to 1-20, but cases within and across batches still run one after
-        // another, and results are stored as each case finishes.
-        foreach (var batch in suite.Cases.Chunk(Math.Clamp(request.BatchSize, 1, 20)))
+        // another, and results are stored as each case finishes. A run that stops on an exception
+        // is still completed, with the results it has.
+        try
         {
-            foreach (var evalCase in batch)
+            foreach (var batch in suite.Cases.Chunk(Math.Clamp(request.BatchSize, 1, 20)))
             {
-                var result = await ExecuteCaseAsync(project, suite, evalCase, runId, request, cancellationToken);
-                _evalStore.AddResult(runId, result);
+                foreach (var evalCase in batch)
+                {
+                    var result = await ExecuteCaseAsync(project, suite, evalCase, runId, request, cancellationToken);
+                    _evalStore.AddResult(runId, result);
+                }
             }
         }
+        finally
+        {
+            _evalStore.CompleteRun(runId);
+        }
 
-        _evalStore.CompleteRun(runId);
         return _evalStore.GetRun(projectId, runId);
     }
 
@@ -108,6 +115,7 @@ public sealed class AiEvalLabService
         CancellationToken cancellationToken)
     {
         object? productResponse;
+        var status = "completed";
         try
         {
             // Any case type other than the ask type is treated as a draft analysis, with no check
@@ -124,8 +132,9 @@ public sealed class AiEvalLabService
         catch (Exception exception) when (exception is InvalidOperationException or HttpRequestException or TaskCanceledException)
         {
             // Only these exception types are turned into a scored error payload; any other
-            // exception propagates and stops the whole run, leaving it without a CompleteRun call.
+            // exception propagates and stops the whole run.
             productResponse = new { error = exception.Message };
+            status = "errored";
         }
 
         var deterministic = ScoreDeterministically(evalCase, productResponse);
@@ -149,7 +158,7 @@ public sealed class AiEvalLabService
             evalCase.Id,
             evalCase.CaseType,
             evalCase.Title,
-            productResponse is null ? "errored" : "completed",
+            productResponse is null ? "skipped" : status,
             overall,
             passed,
             scores,

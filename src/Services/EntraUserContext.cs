@@ -32,7 +32,7 @@ public sealed class EntraUserContext(IConfiguration configuration)
         var clientId = Environment.GetEnvironmentVariable("Entra__ClientId") ?? configuration["Entra:ClientId"];
         var tenantId = Environment.GetEnvironmentVariable("Entra__TenantId") ?? configuration["Entra:TenantId"];
         var instance = configuration["Entra:Instance"] ?? "https://login.microsoftonline.com";
-        var document = TryValidateJwt(token, clientId, tenantId, instance);
+        using var document = TryValidateJwt(token, clientId, tenantId, instance);
         if (document is null)
         {
             return new AuthUser("anonymous", "Guest", null, null, false);

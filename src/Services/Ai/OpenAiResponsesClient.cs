@@ -198,7 +198,8 @@ public sealed class OpenAiResponsesClient(
                 ? default
                 : JsonSerializer.Deserialize<T>(outputText, JsonOptions);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
+        // A cancellation by the caller is not swallowed; a timeout falls back like any other failure.
+        catch (Exception ex) when (ex is HttpRequestException or JsonException || (ex is TaskCanceledException && !cancellationToken.IsCancellationRequested))
         {
             logger.LogWarning(ex, "OpenAI response could not be used. Falling back to deterministic prototype logic.");
             return default;
