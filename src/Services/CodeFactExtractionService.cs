@@ -145,6 +145,8 @@ public sealed class CodeFactExtractionService
     private void ReplaceFacts(string schema, string projectId, Guid repositoryId, IReadOnlyList<CodeFactDraft> facts)
     {
         using var connection = dataSource.OpenConnection();
+        // One transaction, so a failed insert leaves the old facts and embeddings in place.
+        using var transaction = connection.BeginTransaction();
         using var deleteEmbeddings = new NpgsqlCommand(
             $"""
             DELETE FROM {schema}.knowledge_embeddings
@@ -201,6 +203,8 @@ public sealed class CodeFactExtractionService
             insert.Parameters.AddWithValue("confidence", fact.Confidence);
             insert.ExecuteNonQuery();
         }
+
+        transaction.Commit();
     }
 
     private void PersistEmbeddings(string schema, string projectId, IReadOnlyList<CodeFact> facts)

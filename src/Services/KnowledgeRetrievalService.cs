@@ -80,9 +80,10 @@ public sealed partial class KnowledgeRetrievalService
         var matches = factTokens.Intersect(queryTokens).ToArray();
         var sourceBoost = fact.Sources.Count * 0.15;
         var confidenceBoost = fact.Confidence.Equals("High", StringComparison.OrdinalIgnoreCase) ? 0.5 : 0.2;
-        // Score is matches plus 0.15 per source plus 0.5 for High confidence (0.2 otherwise), so
-        // it is never below 0.2. Example: 2 matches, 3 sources, High gives 2 + 0.45 + 0.5 = 2.95.
-        var score = matches.Length + sourceBoost + confidenceBoost;
+        // Score is matches plus 0.15 per source plus 0.5 for High confidence (0.2 otherwise), and 0
+        // with no match, so unrelated facts are not retrieved. Example: 2 matches, 3 sources, High
+        // gives 2 + 0.45 + 0.5 = 2.95.
+        var score = matches.Length == 0 ? 0 : matches.Length + sourceBoost + confidenceBoost;
         var reason = matches.Length == 0
             ? "No semantic token overlap"
             : "Matched " + string.Join(", ", matches.Take(5));

@@ -166,7 +166,9 @@ public sealed class KnowledgeStore
         facts = facts.DistinctBy(fact => fact.Id).ToArray();
 
         using var connection = _dataSource.OpenConnection();
-        using (var delete = new NpgsqlCommand($"DELETE FROM {schema}.knowledge_facts WHERE project_id = @project_id", connection))
+        // One transaction, so a failed insert leaves the old facts in place.
+        using var transaction = connection.BeginTransaction();
+        using (var delete = new NpgsqlCommand($"DELETE FROM {schema}.knowledge_facts WHERE project_id = @project_id", connection, transaction))
         {
             delete.Parameters.AddWithValue("project_id", project.Id);
             delete.ExecuteNonQuery();
@@ -179,7 +181,7 @@ public sealed class KnowledgeStore
                     (id, project_id, kind, subject, statement, sources, tags, confidence, extracted_at)
                 VALUES
                     (@id, @project_id, @kind, @subject, @statement, @sources, @tags, @confidence, @extracted_at)
-                """, connection);
+                """, connection, transaction);
 
             insert.Parameters.AddWithValue("id", fact.Id);
             insert.Parameters.AddWithValue("project_id", fact.ProjectId);
@@ -192,6 +194,8 @@ public sealed class KnowledgeStore
             insert.Parameters.AddWithValue("extracted_at", fact.ExtractedAt);
             insert.ExecuteNonQuery();
         }
+
+        transaction.Commit();
 
         // Clearing here drops embeddings for facts that are no longer in the replaced set. An
         // upsert alone would leave them behind.

@@ -580,20 +580,18 @@ public sealed class ProjectContextStore
         return project?.WorkItems.FirstOrDefault(item => item.Id == workItemId);
     }
 
-    public IReadOnlyList<Bug> GetRelatedBugs(WorkItem workItem)
+    public IReadOnlyList<Bug> GetRelatedBugs(ProjectContext project, WorkItem workItem)
     {
-        // Scans the bugs of every project and matches on bug id alone.
-        return GetProjects()
-            .SelectMany(project => project.Bugs)
+        // Matches on bug id among the bugs of the work item's own project.
+        return project.Bugs
             .Where(bug => workItem.RelatedBugs.Contains(bug.Id))
             .ToArray();
     }
 
-    public IReadOnlyList<TestCase> GetRelatedTests(WorkItem workItem)
+    public IReadOnlyList<TestCase> GetRelatedTests(ProjectContext project, WorkItem workItem)
     {
-        // Scans the tests of every project and matches on test id alone.
-        return GetProjects()
-            .SelectMany(project => project.Tests)
+        // Matches on test id among the tests of the work item's own project.
+        return project.Tests
             .Where(test => workItem.RelatedTests.Contains(test.Id))
             .ToArray();
     }

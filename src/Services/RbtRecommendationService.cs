@@ -66,7 +66,7 @@ public sealed class RbtRecommendationService
                 .ToArray());
         // Work item, bug and test sources come first, so DistinctBy keeps their entries over
         // retrieved duplicates with the same Type and Id.
-        var sources = BuildSources(workItems)
+        var sources = BuildSources(project, workItems)
             .Concat(retrievalContext.Sources)
             .DistinctBy(source => $"{source.Type}:{source.Id}")
             .ToArray();
@@ -193,18 +193,18 @@ public sealed class RbtRecommendationService
     /// Lazily enumerated, and it reads related bugs and tests through the store. Duplicates are
     /// removed by the caller.
     /// </summary>
-    private System.Collections.Generic.IEnumerable<SourceArtifact> BuildSources(IEnumerable<WorkItem> workItems)
+    private System.Collections.Generic.IEnumerable<SourceArtifact> BuildSources(ProjectContext project, IEnumerable<WorkItem> workItems)
     {
         foreach (var workItem in workItems)
         {
             yield return new SourceArtifact("WorkItem", workItem.Id.ToString(), workItem.Title);
 
-            foreach (var bug in store.GetRelatedBugs(workItem))
+            foreach (var bug in store.GetRelatedBugs(project, workItem))
             {
                 yield return new SourceArtifact("Bug", bug.Id.ToString(), bug.Title);
             }
 
-            foreach (var test in store.GetRelatedTests(workItem))
+            foreach (var test in store.GetRelatedTests(project, workItem))
             {
                 yield return new SourceArtifact("TestCase", test.Id.ToString(), test.Title);
             }
@@ -401,9 +401,11 @@ public sealed class RbtRecommendationService
 
     private static bool IsAutomated(TestCase test)
     {
-        // The automation field is matched by substring, case-insensitively, on either word.
-        return test.Automation.Contains("Automated", StringComparison.OrdinalIgnoreCase) ||
-            test.Automation.Contains("Automation", StringComparison.OrdinalIgnoreCase);
+        // The automation field is matched by substring, case-insensitively, on either word, unless
+        // it is negated, as in "Not Automated" or "No automation".
+        return (test.Automation.Contains("Automated", StringComparison.OrdinalIgnoreCase) ||
+            test.Automation.Contains("Automation", StringComparison.OrdinalIgnoreCase)) &&
+            !test.Automation.StartsWith("No", StringComparison.OrdinalIgnoreCase);
     }
 
     private static bool ContainsAny(string value, IReadOnlyList<string> terms)

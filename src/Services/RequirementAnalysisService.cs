@@ -20,8 +20,8 @@ public sealed class RequirementAnalysisService(
             return null;
         }
 
-        var bugs = store.GetRelatedBugs(workItem);
-        var tests = store.GetRelatedTests(workItem);
+        var bugs = store.GetRelatedBugs(project, workItem);
+        var tests = store.GetRelatedTests(project, workItem);
         var retrieval = retrievalService.RetrieveForWorkItem(project, workItem, 10);
         // Code facts are merged before the prompt is built, so the model request and the
         // fallback's source list see the same combined context.
@@ -145,8 +145,8 @@ public sealed class RequirementAnalysisService(
             return null;
         }
 
-        var bugs = store.GetRelatedBugs(workItem);
-        var tests = store.GetRelatedTests(workItem);
+        var bugs = store.GetRelatedBugs(project, workItem);
+        var tests = store.GetRelatedTests(project, workItem);
         var retrieval = retrievalService.RetrieveForWorkItem(project, workItem, 10);
         var retrievalContext = AddCodeContext(retrieval, codeRetrievalService.RetrieveForWorkItem(projectId, workItem, 6));
         var aiResult = await aiClient.GenerateTestScenariosAsync(project, workItem, bugs, tests, retrievalContext, cancellationToken);

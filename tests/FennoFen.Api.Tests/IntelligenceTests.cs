@@ -18,7 +18,7 @@ public sealed class IntelligenceTests(ApiFixture fixture)
         var bug = await fixture.SeedWorkItem("org-intel", "Intel Project", "Bug", "Sick leave claim total is wrong",
             new Dictionary<string, object> { ["Microsoft.VSTS.Common.Severity"] = "2 - High", ["System.AreaPath"] = "Intel Project\\Claims" });
         var test = await fixture.SeedWorkItem("org-intel", "Intel Project", "Test Case", "Verify sick leave claim submission",
-            new Dictionary<string, object> { ["System.Tags"] = "Manual" });
+            new Dictionary<string, object> { ["System.Tags"] = "Automation: Not Automated" });
         var story = await fixture.SeedWorkItem("org-intel", "Intel Project", "User Story", "Submit a sick leave claim",
             new Dictionary<string, object>
             {
@@ -45,12 +45,14 @@ public sealed class IntelligenceTests(ApiFixture fixture)
         var summary = await owner.GetFromJsonAsync<KnowledgeSummary>($"{Project}/knowledge");
         var browse = await owner.GetFromJsonAsync<KnowledgeBrowseResult>($"{Project}/knowledge/facts?kind=AcceptanceRule&limit=1");
         var inspection = await owner.GetFromJsonAsync<RetrievalInspection>($"{Project}/retrieval?query=manager%20approval&limit=3");
+        var unrelated = await owner.GetFromJsonAsync<RetrievalInspection>($"{Project}/retrieval?query=warehouse%20forklift");
 
         Assert.True(summary!.FactCount > 0);
         Assert.Equal(2, browse!.TotalCount);
         Assert.Equal("AcceptanceRule", Assert.Single(browse.Facts).Kind);
         Assert.Contains("manager", inspection!.QueryTokens);
         Assert.Contains(inspection.Sources, source => source.Id == story.ToString());
+        Assert.Empty(unrelated!.Facts);
         Assert.Equal(HttpStatusCode.NotFound, (await owner.GetAsync("/api/projects/empty-intel/knowledge")).StatusCode);
     }
 
@@ -101,7 +103,8 @@ public sealed class IntelligenceTests(ApiFixture fixture)
         Assert.Equal("deterministic-fallback", await ApiFixture.Scalar<string>("SELECT model_name FROM ai_analysis.analysis_results WHERE project_id = 'intel-project' AND target_external_id = @id ORDER BY created_at DESC LIMIT 1", ("id", story.ToString())));
         Assert.Equal(("deterministic-fallback", 65), (draft!.AnalysisMode, draft.RequirementQualityScore));
         Assert.NotEmpty(scenarios!.ScenarioGroups);
-        Assert.Equal(story, Assert.Single(plan!.Items).WorkItemId);
+        var planItem = Assert.Single(plan!.Items);
+        Assert.Equal((story, "Manual"), (planItem.WorkItemId, planItem.AutomationCoverage));
         Assert.Equal(HttpStatusCode.NotFound, (await owner.GetAsync($"{Project}/iterations/Sprint-99/rbt-plan")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await owner.PostAsync($"{Project}/work-items/999999/analysis", null)).StatusCode);
     }

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using FennoFen.Api.Models;
+using FennoFen.Stubs;
 
 namespace FennoFen.Api.Tests;
 
@@ -12,14 +13,14 @@ public sealed class JiraTests(ApiFixture fixture)
 
     private Task<(HttpClient Owner, int Story)> Onboarded() => _onboarded ??= OnboardAsync();
 
-    private HttpClient Jira()
+    private HttpClient Jira(string? siteUrl = null)
     {
-        var client = new HttpClient { BaseAddress = new Uri(fixture.StubUrl) };
+        var client = new HttpClient { BaseAddress = new Uri(siteUrl ?? fixture.StubUrl) };
         client.DefaultRequestHeaders.Authorization = new("Basic", Convert.ToBase64String("qa@contoso.com:jira-token"u8.ToArray()));
         return client;
     }
 
-    private async Task<JsonElement> Create(string projectKey, string type, string summary, object? extra = null)
+    private async Task<JsonElement> Create(string projectKey, string type, string summary, object? extra = null, string? siteUrl = null)
     {
         var fields = new Dictionary<string, object> { ["project"] = new { key = projectKey }, ["issuetype"] = new { name = type }, ["summary"] = summary };
         foreach (var property in JsonSerializer.SerializeToElement(extra ?? new { }).EnumerateObject())
@@ -27,12 +28,12 @@ public sealed class JiraTests(ApiFixture fixture)
             fields[property.Name] = property.Value;
         }
 
-        var response = await Jira().PostAsJsonAsync("/rest/api/3/issue", new { fields });
+        var response = await Jira(siteUrl).PostAsJsonAsync("/rest/api/3/issue", new { fields });
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
-    private JiraOnboardingRequest Request(string key) => new(fixture.StubUrl, "qa@contoso.com", "jira-token", key);
+    private JiraOnboardingRequest Request(string key, string? siteUrl = null) => new(siteUrl ?? fixture.StubUrl, "qa@contoso.com", "jira-token", key);
 
     private async Task<(HttpClient, int)> OnboardAsync()
     {
@@ -40,14 +41,19 @@ public sealed class JiraTests(ApiFixture fixture)
         var bug = await Create("CLJ", "Bug", "Payment total is wrong", new { priority = new { name = "Highest" }, components = new[] { new { name = "Payments" } } });
         var test = await Create("CLJ", "Test", "Verify payment totals", new { labels = new[] { "Automated", "LastRun:Passed" } });
         var story = await Create("CLJ", "Task", "Pay a claim", new { components = new[] { new { name = "Payments" } } });
-        foreach (var linked in new[] { bug, test })
-        {
-            (await Jira().PostAsJsonAsync("/rest/api/3/issueLink", new { type = new { name = "Relates" }, inwardIssue = new { key = story.GetProperty("key").GetString() }, outwardIssue = new { key = linked.GetProperty("key").GetString() } })).EnsureSuccessStatusCode();
-        }
+        await Link(story, bug, test);
 
         var owner = await fixture.SignedIn("ada-jira", "ada@contoso.com");
         (await owner.PostAsJsonAsync("/api/onboarding/jira", Request("CLJ"))).EnsureSuccessStatusCode();
         return (owner, int.Parse(story.GetProperty("id").GetString()!));
+    }
+
+    private async Task Link(JsonElement story, JsonElement bug, JsonElement test, string? siteUrl = null)
+    {
+        foreach (var linked in new[] { bug, test })
+        {
+            (await Jira(siteUrl).PostAsJsonAsync("/rest/api/3/issueLink", new { type = new { name = "Relates" }, inwardIssue = new { key = story.GetProperty("key").GetString() }, outwardIssue = new { key = linked.GetProperty("key").GetString() } })).EnsureSuccessStatusCode();
+        }
     }
 
     [Fact]
@@ -110,6 +116,33 @@ public sealed class JiraTests(ApiFixture fixture)
         Assert.Equal(("created", "Task", "Refund a claim"), (issue.Status, createdIssue.GetProperty("fields").GetProperty("issuetype").GetProperty("name").GetString(), createdIssue.GetProperty("fields").GetProperty("summary").GetString()));
         Assert.Equal(("read-only", 0), (previewTests!.Status, previewTests.CreatedTestCases.Count));
         Assert.Equal("Test", createdTest.GetProperty("fields").GetProperty("issuetype").GetProperty("name").GetString());
+    }
+
+    [Fact]
+    public async Task AnalysisUsesOnlyTheBugsAndTestsOfTheWorkItemsOwnProject()
+    {
+        var owner = await fixture.SignedIn("ada-jira-sites");
+        var story = 0;
+        foreach (var (key, name) in new[] { ("ALP", "Alpha"), ("BET", "Beta") })
+        {
+            // Two new sites number their issues alike, so both stories link the same bug and test ids.
+            await using var site = StubHost.Build(["--urls", "http://127.0.0.1:0"]);
+            await site.StartAsync();
+            var url = site.Urls.First();
+            await Jira(url).PostAsJsonAsync("/rest/api/3/project", new { key, name = $"{name} Claims", issueTypes = new[] { "Bug", "Test", "Task" } });
+            var bug = await Create(key, "Bug", $"{name} total is wrong", siteUrl: url);
+            var test = await Create(key, "Test", $"Verify {name} totals", siteUrl: url);
+            var created = await Create(key, "Task", "Pay a claim", siteUrl: url);
+            await Link(created, bug, test, url);
+            (await owner.PostAsJsonAsync("/api/onboarding/jira", Request(key, url))).EnsureSuccessStatusCode();
+            story = int.Parse(created.GetProperty("id").GetString()!);
+        }
+
+        var analysis = await (await owner.PostAsync($"/api/projects/alpha-claims/work-items/{story}/analysis", null)).Content.ReadFromJsonAsync<RequirementAnalysisResult>();
+
+        Assert.Contains("Alpha total is wrong", analysis!.Prompt);
+        Assert.DoesNotContain("Beta total is wrong", analysis.Prompt);
+        Assert.DoesNotContain("Verify Beta totals", analysis.Prompt);
     }
 
     [Fact]
