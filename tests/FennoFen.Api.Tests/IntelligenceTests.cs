@@ -254,6 +254,29 @@ public sealed class IntelligenceTests(ApiFixture fixture)
         var storedSuite = await owner.GetFromJsonAsync<AiEvalSuite>($"{Project}/ai-eval/suites/{suite.Id}");
         var runs = await owner.GetFromJsonAsync<AiEvalRun[]>($"{Project}/ai-eval/runs");
         var storedRun = await owner.GetFromJsonAsync<AiEvalRun>($"{Project}/ai-eval/runs/{run!.Id}");
+        await using var withKey = fixture.WithSettings(new Dictionary<string, string> { ["OpenAI:ApiKey"] = "stand-in-openai-key" });
+        using var cancel = new CancellationTokenSource();
+        var cancelled = Authorised(withKey).PostAsJsonAsync($"{Project}/ai-eval/runs", new AiEvalRunRequest(suite.Id), cancel.Token);
+        const string suiteRuns = "SELECT count(*) FROM ai_analysis.ai_eval_runs WHERE suite_id = @id", openRuns = suiteRuns + " AND completed_at IS NULL";
+        for (var wait = 0; wait < 500 && await ApiFixture.Scalar<long>(suiteRuns, ("id", suite.Id)) < 2; wait++)
+        {
+            await Task.Delay(10);
+        }
+
+        // The caller goes away while the cases call the model; the run is completed all the same.
+        cancel.Cancel();
+        try
+        {
+            await cancelled;
+        }
+        catch (OperationCanceledException)
+        {
+        }
+
+        for (var wait = 0; wait < 50 && await ApiFixture.Scalar<long>(openRuns, ("id", suite.Id)) > 0; wait++)
+        {
+            await Task.Delay(100);
+        }
 
         Assert.Equal(("artifacts-plus-code", 2), (suite.ProjectContextScope, suite.Cases.Count));
         Assert.Equal(("completed", 2), (run.Status, run.CompletedCases));
@@ -261,6 +284,7 @@ public sealed class IntelligenceTests(ApiFixture fixture)
         Assert.Equal(2, storedSuite!.Cases.Count);
         Assert.Contains(runs!, item => item.Id == run.Id);
         Assert.Equal(run.AverageScore, storedRun!.AverageScore);
+        Assert.Equal((2L, 0L), (await ApiFixture.Scalar<long>(suiteRuns, ("id", suite.Id)), await ApiFixture.Scalar<long>(openRuns, ("id", suite.Id))));
         Assert.Equal(HttpStatusCode.NotFound, (await owner.GetAsync($"/api/projects/empty-intel/ai-eval/suites/{suite.Id}")).StatusCode);
     }
 
