@@ -90,6 +90,7 @@ public sealed class JiraTests(ApiFixture fixture)
         Assert.Equal(2, result!.WorkItemCount);
         Assert.Contains("incremental", result.Message);
         Assert.Equal(1, await ApiFixture.Scalar<int>("SELECT imported_artifact_count FROM fennofen_core.ingestion_runs WHERE project_id = 'incremental-jira' AND source_system = 'jira' ORDER BY id DESC LIMIT 1"));
+        Assert.True(await ApiFixture.Scalar<bool>("SELECT c.last_sync_watermark = r.started_at FROM fennofen_core.jira_connections c JOIN fennofen_core.ingestion_runs r ON r.project_id = c.project_id WHERE c.project_id = 'incremental-jira' ORDER BY r.id DESC LIMIT 1"));
     }
 
     [Fact]
