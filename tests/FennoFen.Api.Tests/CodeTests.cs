@@ -48,9 +48,7 @@ public sealed class CodeTests(ApiFixture fixture)
                 }
             }
             """);
-        Git(folder, "init", "-q", "-b", "main");
-        Git(folder, "add", "-A");
-        Git(folder, "-c", "user.name=Ada", "-c", "user.email=ada@contoso.com", "commit", "-q", "-m", "Claims code");
+        Commit(folder, "init", "-q", "-b", "main");
 
         var inventory = await (await owner.PostAsJsonAsync($"{Project}/code-repositories", new CodeRepositoryOnboardingRequest("git", folder))).Content.ReadFromJsonAsync<CodeRepositoryInventoryResult>();
         (await owner.PostAsJsonAsync($"{Project}/code-repositories/{inventory!.RepositoryId}/parse", new CodeRepositoryParseRequest())).EnsureSuccessStatusCode();
