@@ -1,7 +1,7 @@
 namespace FennoFen.Api.Models;
 
 /// <summary>
-/// Cases likewise compares by list reference.
+/// Record equality compares Cases by list reference.
 /// </summary>
 public sealed record AiEvalSuite(
     Guid Id,

@@ -1,7 +1,7 @@
 namespace FennoFen.Api.Models;
 
 /// <summary>
-/// Request contract for the first FennoFen ask endpoint.
+/// Request contract for the FennoFen ask endpoint.
 /// </summary>
 public sealed record AskFennoFenRequest(
     string Question,
@@ -24,7 +24,7 @@ public sealed record AskFennoFenRequest(
 }
 
 /// <summary>
-/// Response contract for the first FennoFen ask endpoint.
+/// Response contract for the FennoFen ask endpoint.
 /// </summary>
 public sealed record AskFennoFenResponse(
     string ProjectId,

@@ -1,5 +1,3 @@
-using FennoFen.Api.Models;
-
 namespace FennoFen.Api.Models;
 
 public sealed record UserFeedbackRequest(
