@@ -230,8 +230,8 @@ public sealed class AiEvalLabService
         // This adds 25 points only when the serialized response contains no "error" text anywhere,
         // including field names or answer wording, so a caught exception wrapped as an error
         // object never earns these points.
-        var errorPenalty = normalized.Contains("error", StringComparison.OrdinalIgnoreCase) ? 0m : 25m;
-        var score = Math.Round(Math.Min(100m, signalScore + sourceScore + errorPenalty), 2);
+        var errorFreeScore = normalized.Contains("error", StringComparison.OrdinalIgnoreCase) ? 0m : 25m;
+        var score = Math.Round(Math.Min(100m, signalScore + sourceScore + errorFreeScore), 2);
         var unmatched = expectedSignals
             .Where(signal => !normalized.Contains(signal.ToLowerInvariant(), StringComparison.OrdinalIgnoreCase))
             .Take(5)
@@ -272,10 +272,10 @@ public sealed class AiEvalLabService
             ["WorkItem"],
             [.. item.Modules.Concat(new[] { item.Area, "ask-fennofen" }).Distinct()])).ToArray();
 
-        var modules = Math.Clamp(request.DraftPbiCount, 1, 10);
+        var draftPbiCount = Math.Clamp(request.DraftPbiCount, 1, 10);
         // One draft PBI is built per distinct area, taking areas in order of first appearance, up
         // to the clamped count of 1-10.
-        var draftPbis = project.WorkItems.GroupBy(item => item.Area).Take(modules).Select(group =>
+        var draftPbis = project.WorkItems.GroupBy(item => item.Area).Take(draftPbiCount).Select(group =>
         {
             // group.First() is safe here because GroupBy never produces empty groups.
             var sourceModules = group.SelectMany(item => item.Modules).Distinct().Take(3).ToArray();

@@ -151,17 +151,17 @@ public sealed class AzureDevOpsWorkItemCommentService
         var workItemId = json.RootElement.TryGetProperty("id", out var idElement)
             ? idElement.GetInt32()
             : (int?)null;
-        var url2 = workItemId is null
+        var workItemUrl = workItemId is null
             ? null
             : $"{target.OrganizationUrl}/{Uri.EscapeDataString(target.ProjectName)}/_workitems/edit/{workItemId}";
-        var message2 = workItemId is null
+        var resultMessage = workItemId is null
             ? "Azure DevOps work item was created."
             : $"Azure DevOps work item {workItemId} was created.";
         return new AzureDevOpsCreateWorkItemResult(
             "created",
-            message2,
+            resultMessage,
             workItemId,
-            url2,
+            workItemUrl,
             generated);
     }
 
@@ -357,7 +357,7 @@ public sealed class AzureDevOpsWorkItemCommentService
         // credential" error below.
         var secret = explicitCredential
             ? accessToken
-            : DecodeSecret(connection?.CredentialSecret);
+            : UnprotectSecret(connection?.CredentialSecret);
         if (string.IsNullOrWhiteSpace(secret))
         {
             throw new InvalidOperationException("Azure DevOps write access requires a configured connector credential.");
@@ -479,16 +479,16 @@ public sealed class AzureDevOpsWorkItemCommentService
     /// Returns null for a blank value or text that does not decrypt, and never throws on bad
     /// input.
     /// </summary>
-    private string? DecodeSecret(string? encodedSecret)
+    private string? UnprotectSecret(string? protectedSecret)
     {
-        if (string.IsNullOrWhiteSpace(encodedSecret))
+        if (string.IsNullOrWhiteSpace(protectedSecret))
         {
             return null;
         }
 
         try
         {
-            return _credentialProtector.Unprotect(encodedSecret);
+            return _credentialProtector.Unprotect(protectedSecret);
         }
         catch (CryptographicException)
         {

@@ -39,8 +39,8 @@ public sealed class CodeKnowledgeRetrievalService(
     {
         // The location is path plus start line only, for example "src/A.cs:120"; the end line is
         // not carried over.
-        var filePath = $"{fact.FilePath}:{fact.StartLine}";
-        var source = fact.SourceUrl is null
+        var location = $"{fact.FilePath}:{fact.StartLine}";
+        var sourceTitle = fact.SourceUrl is null
             ? fact.Subject
             : $"{fact.Subject} ({fact.SourceUrl})";
         return new KnowledgeFact(
@@ -49,7 +49,7 @@ public sealed class CodeKnowledgeRetrievalService(
             $"Code:{fact.FactKind}",
             fact.Subject,
             fact.Statement,
-            [new SourceArtifact("Code", filePath, source)],
+            [new SourceArtifact("Code", location, sourceTitle)],
             fact.Tags,
             fact.Confidence >= 0.85m ? "High" : "Medium",
             fact.ExtractedAt);

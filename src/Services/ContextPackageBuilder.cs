@@ -34,7 +34,7 @@ public sealed class ContextPackageBuilder
         var queryEmbedding = _embeddingService.EmbedText(query);
         // Each retrieved score gains the cosine similarity to the query, so a fact strong on both
         // retrieval and vector match rises to the top of the descending order.
-        var re_ranked = retrieved.Facts
+        var reranked = retrieved.Facts
             .Select(result =>
             {
                 var factEmbedding = _embeddingService.Embed(result.Fact);
@@ -50,7 +50,7 @@ public sealed class ContextPackageBuilder
 
         var selected = new List<RetrievedKnowledgeFact>();
         var estimatedTokens = 0;
-        foreach (var result in re_ranked)
+        foreach (var result in reranked)
         {
             var cost = EstimateTokens(result.Fact.Statement);
             // The first fact is always kept even if it alone exceeds the budget, so a package is

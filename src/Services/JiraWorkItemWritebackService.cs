@@ -288,7 +288,7 @@ public sealed class JiraWorkItemWritebackService(
         var email = reader.IsDBNull(2) ? null : reader.GetString(2);
         // The stored secret is decrypted. A value that does not decrypt gives null and is reported
         // as missing credentials, not as a format error.
-        var token = DecodeSecret(reader.IsDBNull(3) ? null : reader.GetString(3));
+        var token = UnprotectSecret(reader.IsDBNull(3) ? null : reader.GetString(3));
         var credentialStatus = reader.IsDBNull(4) ? "not-configured" : reader.GetString(4);
         // A connection row without a usable email or token is rejected here, before any HTTP
         // request is built.
@@ -449,16 +449,16 @@ public sealed class JiraWorkItemWritebackService(
             root.TryGetProperty("self", out var self) ? self.GetString() : null);
     }
 
-    private string? DecodeSecret(string? encodedSecret)
+    private string? UnprotectSecret(string? protectedSecret)
     {
-        if (string.IsNullOrWhiteSpace(encodedSecret))
+        if (string.IsNullOrWhiteSpace(protectedSecret))
         {
             return null;
         }
 
         try
         {
-            return credentialProtector.Unprotect(encodedSecret);
+            return credentialProtector.Unprotect(protectedSecret);
         }
         catch (CryptographicException)
         {

@@ -151,10 +151,10 @@ public sealed class KnowledgeExtractionService
         // Summaries cover only modules that some work item names. A module that appears only on
         // bugs gets no ModuleSummary.
         var modules = project.WorkItems.SelectMany(item => item.Modules).Distinct(StringComparer.OrdinalIgnoreCase);
-        foreach (var moduleGroup in modules)
+        foreach (var module in modules)
         {
-            var moduleBugs = project.Bugs.Where(bug => bug.Module.Equals(moduleGroup, StringComparison.OrdinalIgnoreCase)).ToArray();
-            var moduleItems = project.WorkItems.Where(item => item.Modules.Contains(moduleGroup, StringComparer.OrdinalIgnoreCase)).ToArray();
+            var moduleBugs = project.Bugs.Where(bug => bug.Module.Equals(module, StringComparison.OrdinalIgnoreCase)).ToArray();
+            var moduleItems = project.WorkItems.Where(item => item.Modules.Contains(module, StringComparer.OrdinalIgnoreCase)).ToArray();
 
             if (moduleBugs.Length == 0 && moduleItems.Length == 0)
             {
@@ -170,10 +170,10 @@ public sealed class KnowledgeExtractionService
             facts.Add(CreateFact(
                 project.Id,
                 "ModuleSummary",
-                moduleGroup,
-                $"{moduleGroup} has {moduleItems.Length} active requirement signal(s) and {moduleBugs.Length} historical defect signal(s).",
+                module,
+                $"{module} has {moduleItems.Length} active requirement signal(s) and {moduleBugs.Length} historical defect signal(s).",
                 moduleSources,
-                [moduleGroup, "module-summary"],
+                [module, "module-summary"],
                 moduleBugs.Any(bug => bug.Severity.Equals("High", StringComparison.OrdinalIgnoreCase)) ? "High" : "Medium"));
         }
 
@@ -186,12 +186,12 @@ public sealed class KnowledgeExtractionService
         // Description and criteria are joined with ". " so that every criterion splits into its
         // own sentence. With an empty description, the leading separator produces no sentence
         // because empty entries are removed.
-        var sources = SplitRuleSentences(workItem.Description + ". " + string.Join(". ", workItem.AcceptanceCriteria))
+        var sentences = SplitRuleSentences(workItem.Description + ". " + string.Join(". ", workItem.AcceptanceCriteria))
             .Select(NormalizeWhitespace)
             .Where(sentence => sentence.Length > 0)
             .ToArray();
 
-        foreach (var sentence in sources)
+        foreach (var sentence in sentences)
         {
             if (ContainsAny(sentence, ["assume", "assuming", "expected to", "default"]))
             {
@@ -228,7 +228,7 @@ public sealed class KnowledgeExtractionService
 
     private static IReadOnlyList<string> ExtractBusinessRules(WorkItem workItem)
     {
-        var sources = SplitRuleSentences(workItem.Description)
+        var rules = SplitRuleSentences(workItem.Description)
             .Concat(workItem.AcceptanceCriteria)
             .Select(NormalizeWhitespace)
             .Where(sentence => sentence.Length > 0)
@@ -236,14 +236,14 @@ public sealed class KnowledgeExtractionService
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
 
-        if (sources.Length == 0)
+        if (rules.Length == 0)
         {
             // Ensures every work item yields at least one BusinessRule fact, even when no sentence
             // holds rule language.
             return [workItem.Title + " must satisfy its acceptance criteria before it is considered ready for validation."];
         }
 
-        return sources;
+        return rules;
     }
 
     /// <summary>

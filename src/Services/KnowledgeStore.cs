@@ -110,11 +110,11 @@ public sealed class KnowledgeStore
         var schema = ProjectSchemaNames.Quote(project.ContextSchema);
 
         using var connection = _dataSource.OpenConnection();
-        using (var count = new NpgsqlCommand($"SELECT count(*) FROM {schema}.knowledge_facts WHERE project_id = @project_id", connection))
+        using (var countCommand = new NpgsqlCommand($"SELECT count(*) FROM {schema}.knowledge_facts WHERE project_id = @project_id", connection))
         {
-            count.Parameters.AddWithValue("project_id", project.Id);
+            countCommand.Parameters.AddWithValue("project_id", project.Id);
             // count(*) returns bigint, hence the cast to long.
-            var existing = (long)(count.ExecuteScalar() ?? 0L);
+            var existing = (long)(countCommand.ExecuteScalar() ?? 0L);
             if (existing > 0)
             {
                 // When facts already exist, extraction is skipped and only their embeddings are

@@ -211,7 +211,7 @@ public sealed class PbiAnalysisSessionService
                 // "blocking-2-1a3f". Position is included, so the same text at another index gets
                 // a different id. The hash comes from string.GetHashCode, which is randomised per
                 // process, so ids differ after a restart.
-                var id = $"{severity.ToString().ToLowerInvariant()}-{i + 1}-{StableId(text)}";
+                var id = $"{severity.ToString().ToLowerInvariant()}-{i + 1}-{TextHash(text)}";
                 questions.Add(new PbiGapQuestion(
                     id,
                     severity,
@@ -262,7 +262,7 @@ public sealed class PbiAnalysisSessionService
         var qaAndDecisions = answeredQuestions.Select(question => question.Question + " Answer: " + question.Answer).ToArray();
         // Same as the decisions list but prefixed with the severity name, e.g. "Blocking: Q
         // Answer: A".
-        var risks = answeredQuestions.Select(question => question.Severity + ": " + question.Question + " Answer: " + question.Answer).ToArray();
+        var discussion = answeredQuestions.Select(question => question.Severity + ": " + question.Question + " Answer: " + question.Answer).ToArray();
         var ambiguities = session.Analysis.Ambiguities.Select(item => item.Title + ": " + item.Reason).ToArray();
 
         return new GeneratedWorkItem(
@@ -272,7 +272,7 @@ public sealed class PbiAnalysisSessionService
             acceptanceCriteria.Distinct(StringComparer.OrdinalIgnoreCase).ToArray(),
             ambiguities,
             qaAndDecisions,
-            risks,
+            discussion,
             remainingQuestions,
             session.Analysis.SuggestedTestScenarios,
             session.Analysis.RiskLevel,
@@ -326,7 +326,7 @@ public sealed class PbiAnalysisSessionService
         return session.Draft.Description.Trim();
     }
 
-    private static string StableId(string value)
+    private static string TextHash(string value)
     {
         // Math.Abs throws OverflowException when the hash is int.MinValue.
         var hash = StringComparer.OrdinalIgnoreCase.GetHashCode(value);

@@ -75,11 +75,11 @@ public sealed class ProjectSecurityService
             true)
     ];
 
-    private NpgsqlDataSource pg;
+    private readonly NpgsqlDataSource _dataSource;
 
     public ProjectSecurityService(NpgsqlDataSource dataSource)
     {
-        pg = dataSource;
+        _dataSource = dataSource;
     }
 
     /// <summary>
@@ -88,7 +88,7 @@ public sealed class ProjectSecurityService
     /// </summary>
     public void EnsureSchema()
     {
-        using NpgsqlConnection connection = pg.OpenConnection();
+        using NpgsqlConnection connection = _dataSource.OpenConnection();
         using NpgsqlCommand command = new(
             """
             CREATE TABLE IF NOT EXISTS fennofen_core.project_security_profiles (
@@ -153,7 +153,7 @@ public sealed class ProjectSecurityService
             throw new InvalidOperationException("Private Azure deployment does not import project data into the hosted FennoFen app.");
 
         EnsureSchema();
-        using NpgsqlConnection connection = pg.OpenConnection();
+        using NpgsqlConnection connection = _dataSource.OpenConnection();
         using NpgsqlCommand command = new(
             """
             INSERT INTO fennofen_core.project_security_profiles
@@ -198,7 +198,7 @@ public sealed class ProjectSecurityService
     public ProjectSecurityProfile? GetProfile(string projectId)
     {
         EnsureSchema();
-        using NpgsqlConnection connection = pg.OpenConnection();
+        using NpgsqlConnection connection = _dataSource.OpenConnection();
         using NpgsqlCommand command = new(
             """
             SELECT project_id, security_mode, owner_user_id, owner_display_name, owner_email, tenant_id,
@@ -228,7 +228,7 @@ public sealed class ProjectSecurityService
         // The id is generated here. The database fills in created_at and the 'requested' status,
         // and RETURNING sends both back.
         Guid requestId = Guid.NewGuid();
-        using NpgsqlConnection connection = pg.OpenConnection();
+        using NpgsqlConnection connection = _dataSource.OpenConnection();
         using NpgsqlCommand command = new(
             """
             INSERT INTO fennofen_core.private_deployment_requests
