@@ -210,7 +210,7 @@ public sealed class AiEvalLabService
         // signals gets the full 35. Example: 3 of 4 matched gives 26.25.
         var signalScore = expectedSignals.Length == 0
             ? 35m
-            : (decimal)signalMatches * 35m / expectedSignals.Length;
+            : signalMatches * 35m / expectedSignals.Length;
 
         // Sources earn 20 points only when a "sources" property appears and is not serialized as
         // an empty array; this relies on the web JSON options producing camel-case names and no

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using FennoFen.Api.Models;
 using Microsoft.AspNetCore.DataProtection;
 using Npgsql;
@@ -904,9 +905,7 @@ public sealed partial class AzureDevOpsOnboardingService(
 
     internal static string Slug(string value)
     {
-        var normalized = value.Trim().ToLowerInvariant();
-        var slug = SlugPattern().Replace(normalized, "-").Trim('-');
-        return slug;
+        return SlugPattern().Replace(value.Trim().ToLowerInvariant(), "-").Trim('-');
     }
 
     private static string LastPathSegment(string? value)
@@ -954,7 +953,7 @@ public sealed partial class AzureDevOpsOnboardingService(
         var explicitAutomation = TagValue(item.Tags, "Automation");
         if (!string.IsNullOrWhiteSpace(explicitAutomation))
         {
-            return explicitAutomation!;
+            return explicitAutomation;
         }
 
         if (item.Tags.Any(tag => tag.Equals("Automated", StringComparison.OrdinalIgnoreCase)))
@@ -1071,12 +1070,12 @@ public sealed partial class AzureDevOpsOnboardingService(
         DateTimeOffset? ChangedAtSource,
         string PayloadJson);
 
-    [System.Text.RegularExpressions.GeneratedRegex("[^a-z0-9]+", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex SlugPattern();
+    [GeneratedRegex("[^a-z0-9]+", RegexOptions.CultureInvariant)]
+    private static partial Regex SlugPattern();
 
-    [System.Text.RegularExpressions.GeneratedRegex("<.*?>", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex HtmlPattern();
+    [GeneratedRegex("<.*?>", RegexOptions.CultureInvariant)]
+    private static partial Regex HtmlPattern();
 
-    [System.Text.RegularExpressions.GeneratedRegex(@"/(?<id>\d+)$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex WorkItemUrlIdPattern();
+    [GeneratedRegex(@"/(?<id>\d+)$", RegexOptions.CultureInvariant)]
+    private static partial Regex WorkItemUrlIdPattern();
 }

@@ -145,7 +145,6 @@ LIMIT @limit
         using var repositoryDocument = JsonDocument.Parse(await repositoryResponse.Content.ReadAsStringAsync(cancellationToken));
         var repositoryRoot = repositoryDocument.RootElement;
         var defaultBranch = request.Branch ?? (repositoryRoot.TryGetProperty("defaultBranch", out var branchElement) ? TrimRef(branchElement.GetString()) : null);
-        var currentCommit = (string?)null;
 
         var treeUrl = $"{repositoryUrl.BaseUrl}/{Uri.EscapeDataString(repositoryUrl.ProjectName)}/_apis/git/repositories/{Uri.EscapeDataString(repositoryUrl.RepositoryName)}/items?recursionLevel=Full&includeContentMetadata=true&api-version=7.1";
         if (!string.IsNullOrWhiteSpace(defaultBranch))
@@ -172,7 +171,7 @@ LIMIT @limit
         return new RepositoryInventory(
             RepositoryName: repositoryUrl.RepositoryName,
             DefaultBranch: defaultBranch,
-            CurrentCommit: currentCommit,
+            CurrentCommit: null,
             Files: items,
             Metadata: new
             {

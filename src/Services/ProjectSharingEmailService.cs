@@ -69,7 +69,7 @@ public sealed class ProjectSharingEmailService : IProjectSharingEmailService
 
             // WaitUntil.Started returns once the send operation has started, so Sent=true does not
             // mean the message was delivered.
-            await client.SendAsync(Azure.WaitUntil.Started, message, cancellationToken);
+            await client.SendAsync(WaitUntil.Started, message, cancellationToken);
             return new ProjectSharingEmailResult(true);
         }
         catch (Exception exception) when (exception is RequestFailedException or InvalidOperationException or ArgumentException)

@@ -193,7 +193,7 @@ public sealed class RbtRecommendationService
     /// Lazily enumerated, and it reads related bugs and tests through the store. Duplicates are
     /// removed by the caller.
     /// </summary>
-    private System.Collections.Generic.IEnumerable<SourceArtifact> BuildSources(ProjectContext project, IEnumerable<WorkItem> workItems)
+    private IEnumerable<SourceArtifact> BuildSources(ProjectContext project, IEnumerable<WorkItem> workItems)
     {
         foreach (var workItem in workItems)
         {
